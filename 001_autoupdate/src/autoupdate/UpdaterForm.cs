@@ -139,7 +139,7 @@ public class UpdaterForm : Form
                 try
                 {
                     // Extract data.zip
-                    await Task.Run(() => ZipFile.ExtractToDirectory(dataZipPath, _targetExeDir, true));
+                    await ZipFile.ExtractToDirectoryAsync(dataZipPath, _targetExeDir, true);
 
                     UpdateFile("Extraction completed successfully");
                     _progressBar.Value = 30;
