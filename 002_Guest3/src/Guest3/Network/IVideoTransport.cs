@@ -7,6 +7,21 @@ using System.Threading.Tasks;
 namespace ZalmeTro.Guest.Network;
 
 /// <summary>
+/// Video transport (ServerPC sends, GuestPC receives)
+/// </summary>
+public interface IVideoTransport : IDisposable
+{
+    event Action<byte[], uint, bool>? OnFrameReceived; // (frameData, frameNumber, isKeyframe)
+    event Action<string>? OnError;
+
+    Task<bool> StartAsync(CancellationToken ct = default);
+    void Stop();
+    Task SendFrameAsync(byte[] frameData, uint frameNumber, bool isKeyframe);
+    void Update();
+    TransportStats GetStats();
+}
+
+/// <summary>
 /// UDP-based video receiving client
 /// Receives video packets from the server via UDP
 /// </summary>

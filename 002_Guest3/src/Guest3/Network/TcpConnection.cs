@@ -29,7 +29,7 @@ public sealed class TcpConnection : IDisposable
 
     public bool IsConnected => _tcpClient?.Connected ?? false;
     public bool IsAuthenticated { get; private set; }
-    public AuthResult? AuthResponseResult { get; private set; }
+    public AuthResult AuthResponseResult { get; private set; }
 
     public System.Net.IPEndPoint? RemoteEndPoint
         => _tcpClient?.Client?.RemoteEndPoint as System.Net.IPEndPoint;

@@ -41,5 +41,31 @@ namespace ZalmeTro.Network.Protocol
                 return *(KeyboardInputPacket*)ptr;
             }
         }
+
+        /// <summary>
+        /// Serialize mouse input packet (inverse of DeserializeMouse, 16 bytes)
+        /// </summary>
+        public static unsafe byte[] SerializeMouse(MouseInputPacket packet)
+        {
+            byte[] data = new byte[16];
+            fixed (byte* ptr = data)
+            {
+                *(MouseInputPacket*)ptr = packet;
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// Serialize keyboard input packet (inverse of DeserializeKeyboard, 8 bytes)
+        /// </summary>
+        public static unsafe byte[] SerializeKeyboard(KeyboardInputPacket packet)
+        {
+            byte[] data = new byte[8];
+            fixed (byte* ptr = data)
+            {
+                *(KeyboardInputPacket*)ptr = packet;
+            }
+            return data;
+        }
     }
 }

@@ -1,0 +1,10 @@
+namespace ZalmeTro.Guest.Models;
+
+/// <summary>
+/// Tipo de decodificador
+/// </summary>
+public enum DecoderType
+{
+    Software,
+    Hardware
+}

@@ -1,0 +1,10 @@
+namespace ZalmeTro.Guest.Models;
+
+/// <summary>
+/// Modo de pantalla
+/// </summary>
+public enum ScreenMode
+{
+    Fullscreen,
+    Windowed
+}

@@ -1,0 +1,17 @@
+// Stand-in servers for Guest3: the host PC, the gateway and the web/portal API.
+// Usage: StandIns host [--port 7555] [--reject] | gateway | portal | all
+namespace StandIns;
+
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            default:
+                Console.WriteLine("Usage: StandIns host|gateway|portal|all");
+                await Task.CompletedTask;
+                break;
+        }
+    }
+}
