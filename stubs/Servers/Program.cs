@@ -8,6 +8,15 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "gateway":
+                await new GatewayStandIn().RunAsync();
+                break;
+            case "portal":
+                await new PortalStandIn().RunAsync();
+                break;
+            case "all":
+                await Task.WhenAll(new GatewayStandIn().RunAsync(), new PortalStandIn().RunAsync());
+                break;
             default:
                 Console.WriteLine("Usage: StandIns host|gateway|portal|all");
                 await Task.CompletedTask;
