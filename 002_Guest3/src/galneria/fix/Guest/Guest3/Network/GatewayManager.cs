@@ -417,7 +417,7 @@ namespace ZalmeTro.Guest.Network
                     return;
 
                 Console.WriteLine($"[Gateway] Attempting to reconnect...");
-                await ConnectAndRegisterAsync(_gatewayHost, _gatewayPort);
+                await ConnectAndRegisterAsync(_gatewayHost, _gatewayPort, _userEmail);
             }, null, TimeSpan.FromSeconds(10), Timeout.InfiniteTimeSpan);
         }
 
