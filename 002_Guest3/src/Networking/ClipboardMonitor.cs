@@ -76,7 +76,7 @@ namespace ZalmeTro.Guest.Clipboard
                     
                     // Clipboard는 WinForms — STA 스레드에서 실행
                     var txtThread = new Thread(() => ProcessClipboardChange());
-                    txtThread.SetApartmentState(ApartmentState.STA);
+                    txtThread.TrySetApartmentState(ApartmentState.STA);
                     txtThread.Start();
                     txtThread.Join();
                 }

@@ -1335,7 +1335,7 @@ public sealed class RenderingPipeline : IDisposable
                 }
             });
 
-            thread.SetApartmentState(ApartmentState.STA);
+            thread.TrySetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
         }
