@@ -10,3 +10,16 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 fc-cache >/dev/null 2>&1 || true
+
+# The host stand-in's video: a moving test pattern as raw HEVC (Annex-B), 640x360 at 30 fps,
+# a keyframe with its VPS/SPS/PPS every 30 frames so that a late joiner can decode
+media="$(dirname "$0")/stubs/media"
+if [ ! -s "$media/testsrc.hevc" ]; then
+  command -v ffmpeg >/dev/null || { apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq ffmpeg >/dev/null; }
+  mkdir -p "$media"
+  ffmpeg -hide_banner -loglevel error -y -f lavfi -i testsrc2=size=640x360:rate=30 -t 4 -pix_fmt yuv420p \
+    -c:v libx265 -preset ultrafast -tune zerolatency \
+    -x265-params keyint=30:min-keyint=30:scenecut=0:bframes=0:open-gop=0:repeat-headers=1:log-level=error \
+    -f hevc "$media/testsrc.hevc.part"
+  mv "$media/testsrc.hevc.part" "$media/testsrc.hevc"
+fi

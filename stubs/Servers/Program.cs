@@ -8,6 +8,9 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "host":
+                await new HostStandIn(args.Skip(1).ToArray()).RunAsync();
+                break;
             default:
                 Console.WriteLine("Usage: StandIns host|gateway|portal|all");
                 await Task.CompletedTask;
