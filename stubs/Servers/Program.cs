@@ -8,6 +8,9 @@ public static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "host":
+                await new HostStandIn(args.Skip(1).ToArray()).RunAsync();
+                break;
             case "gateway":
                 await new GatewayStandIn().RunAsync();
                 break;
@@ -15,7 +18,7 @@ public static class Program
                 await new PortalStandIn().RunAsync();
                 break;
             case "all":
-                await Task.WhenAll(new GatewayStandIn().RunAsync(), new PortalStandIn().RunAsync());
+                await Task.WhenAll(new GatewayStandIn().RunAsync(), new PortalStandIn().RunAsync(), new HostStandIn(args.Skip(1).ToArray()).RunAsync());
                 break;
             default:
                 Console.WriteLine("Usage: StandIns host|gateway|portal|all");
