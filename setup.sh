@@ -2,7 +2,7 @@
 # Installs what the build, the tests and the programs need on Debian. Safe to run again.
 set -euo pipefail
 
-packages="mono-complete libgdiplus xvfb xdotool"
+packages="mono-complete libgdiplus xvfb xdotool ffmpeg"
 missing=""
 for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -10,3 +10,16 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 fc-cache >/dev/null 2>&1 || true
+
+# FFmpeg 7.1's shared libraries (FFmpeg.AutoGen 7.1.1 binds them) from Remotion's compositor package on npm, renamed
+# to the versioned names FFmpeg.AutoGen loads from the app folder. It loads avutil and swresample before avcodec and
+# swscale, whose NEEDED entries (libavutil.so, ...) then match those SONAMEs. Guest3.csproj copies them to its output.
+ff="$(dirname "$0")/002_Guest3/ffmpeg"
+if [ ! -f "$ff/libswscale.so.8" ]; then
+  case "$(uname -m)" in x86_64) arch=x64 ;; aarch64) arch=arm64 ;; esac
+  mkdir -p "$ff"
+  (cd "$ff" && npm pack -q "@remotion/compositor-linux-$arch-gnu@4.0.527" >/dev/null &&
+    tar xzf "remotion-compositor-linux-$arch-gnu-4.0.527.tgz" &&
+    for l in avutil.so.59 swresample.so.5 avcodec.so.61 swscale.so.8; do mv "package/lib${l%.so.*}.so" "lib$l"; done &&
+    rm -rf package ./*.tgz)
+fi

@@ -55,7 +55,7 @@ namespace ZalmeTro.Guest.Decoding
         /// <summary>
         /// Software decoder doesn't need D3D11 device
         /// </summary>
-        public void SetD3D11Device(ID3D11Device device, int width, int height)
+        public void SetD3D11Device(Vortice.Direct3D11.ID3D11Device device, int width, int height)
         {
             // No-op for software decoder
         }
@@ -65,7 +65,7 @@ namespace ZalmeTro.Guest.Decoding
         /// </summary>
         public bool DecodePacket(byte[] data, int length, long captureUtcTicks)
         {
-            return DecodeFrame(data, captureUtcTicks);
+            return DecodeFrame(data[..length], captureUtcTicks);
         }
 
         public unsafe bool Initialize()
