@@ -5,7 +5,7 @@ namespace ZalmeTro.Tests;
 // Runs the real autoupdate.exe under Mono on an Xvfb display of the tests' own.
 public sealed class Desktop : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     public static readonly string AutoUpdateExe = Path.Combine(Root, "001_autoupdate/src/autoupdate/bin/Debug/net48/autoupdate.exe");
 
     readonly Process _xvfb;

@@ -20,6 +20,7 @@ public sealed class HostStandIn
 
     private readonly int _port = 7555;
     private readonly bool _reject;
+    private readonly string? _gatewayDeviceId;
     private readonly List<(byte[] Data, bool Key)> _clip = new();
     private readonly CancellationTokenSource _quit = new();
     private UdpClient _input = null!, _video = null!;
@@ -35,6 +36,7 @@ public sealed class HostStandIn
         {
             if (args[i] == "--port") _port = int.Parse(args[++i]);
             else if (args[i] == "--reject") _reject = true;
+            else if (args[i] == "--gateway") _gatewayDeviceId = args[++i];
         }
 
         var path = Path.Combine(AppContext.BaseDirectory, "media", "testsrc.hevc");
@@ -58,6 +60,7 @@ public sealed class HostStandIn
         _ = ReceiveAsync(_input, HandleInput);
         _ = ReceiveAsync(_video, HandleVideoPing);
         new Thread(ReadCommands) { IsBackground = true }.Start();
+        using var gateway = _gatewayDeviceId == null ? null : await RegisterWithGatewayAsync(_gatewayDeviceId);
 
         try
         {
@@ -75,6 +78,19 @@ public sealed class HostStandIn
             _video.Dispose();
             _session?.Cts.Cancel();
         }
+    }
+
+    // Registers this host as a PC of stubs/Servers/pcs.json, so that the gateway lists it online and hands out its address
+    private async Task<ZalmeTro.Shared.Gateway.GatewayClient> RegisterWithGatewayAsync(string deviceId)
+    {
+        var gateway = new ZalmeTro.Shared.Gateway.GatewayClient();
+        gateway.OnUniqueIdReceived += id => Print($"Registered with the gateway as {deviceId}, UniqueId {id}");
+        gateway.OnPingReceived += gateway.SendPong;
+        if (await gateway.ConnectAsync("gateway.service.example", 17885))
+            gateway.RegisterDevice(new ZalmeTro.Shared.Gateway.DeviceInfo { DeviceId = deviceId, LoginId = "host", LoginNum = 1, InsideIp = "127.0.0.1", Mac = "0A0000000001", Version = "stand-in" });
+        else
+            Print("Gateway not reachable: not registered");
+        return gateway;
     }
 
     private void Print(string message)

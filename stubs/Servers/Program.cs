@@ -1,5 +1,5 @@
 // Stand-in servers for Guest3: the host PC, the gateway and the web/portal API.
-// Usage: StandIns host [--port 7555] [--reject] | gateway | portal | all
+// Usage: StandIns host [--port 7555] [--reject] [--gateway <DeviceId>] | gateway | portal | all
 namespace StandIns;
 
 public static class Program
@@ -18,7 +18,7 @@ public static class Program
                 await new PortalStandIn().RunAsync();
                 break;
             case "all":
-                await Task.WhenAll(new GatewayStandIn().RunAsync(), new PortalStandIn().RunAsync(), new HostStandIn(args.Skip(1).ToArray()).RunAsync());
+                await Task.WhenAll(new GatewayStandIn().RunAsync(), new PortalStandIn().RunAsync(), new HostStandIn(args.Skip(1).Append("--gateway").Append("PC-SEOUL-01").ToArray()).RunAsync());
                 break;
             default:
                 Console.WriteLine("Usage: StandIns host|gateway|portal|all");
