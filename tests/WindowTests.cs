@@ -107,6 +107,31 @@ public class WindowTests(StandInsFixture servers)
     }
 
     [WindowFact]
+    public async Task WebSocketConnect_OpensTheScreen_StatusShowsIt_AndDisconnectEndsIt()
+    {
+        using var desktop = new Desktop();
+        using var host = new HostRun("--gateway", "PC-SEOUL-01");
+        host.WaitFor("Registered with the gateway");
+        var (app, loop) = Open(desktop, a => new MainScene(a.SceneManager, a));
+        await Guest3.Program.InitializeGatewayAnonymous(app);
+        using var server = new LocalWebSocketServer(new HttpApiHandler(app), app);
+        Assert.True(server.Start());
+        using var ws = await LocalApiTests.WebSocketClient();
+        servers.Portal.Credit("player5@pc.example", 5);
+        var token = await LocalApiTests.Login("player5@pc.example");
+
+        var connect = await LocalApiTests.Ask(ws, $$$"""{"event":"connect","data":{"uniqueId":"1001","token":"{{{token}}}"}}""");
+        Assert.True(connect.GetProperty("success").GetBoolean());
+        Until(() => ShowsVideo(app.SceneManager.CurrentScene));
+        var status = await LocalApiTests.Ask(ws, """{"event":"status"}""");
+        Assert.True(status.GetProperty("connected").GetBoolean());
+        Assert.Equal(token, status.GetProperty("session").GetProperty("userToken").GetString());
+        Assert.True((await LocalApiTests.Ask(ws, """{"event":"disconnect"}""")).GetProperty("success").GetBoolean());
+        Until(() => app.SceneManager.CurrentScene is MainScene);
+        Close(app, loop);
+    }
+
+    [WindowFact]
     public async Task UpdateFromTheGateway_WritesNewUpt_StartsAutoupdate_WhichRestartsGuest3()
     {
         using var desktop = new Desktop();

@@ -19,6 +19,8 @@ public sealed class PortalStandIn
     readonly ConcurrentDictionary<string, User> _sessions = new(); // token → user
     readonly ConcurrentDictionary<int, int> _minutes = new();      // user id → play time left
 
+    public event Action<string, string?>? SessionEnded;   // (email, disconnect_reason)
+
     public void Credit(string email, int minutes) =>
         _minutes.AddOrUpdate(_users.Single(u => u.Email == email).Id, minutes, (_, left) => left + minutes);
 
@@ -92,6 +94,7 @@ public sealed class PortalStandIn
     {
         if (user == null) return Unauthorized();
         Console.WriteLine($"[Portal] {user.Email} disconnected ({reason}), {Info(user).TimeBalance} min left");
+        SessionEnded?.Invoke(user.Email, reason);
         return (200, new { success = true });
     }
 

@@ -35,6 +35,13 @@ public static class Program
         var app = _app = new ImGuiApp();
         _ = InitializeGatewayAnonymous(app);
 
+        // Local control API for the web launcher (port 17888): WebSocket, else JSON over TCP
+        var apiHandler = new HttpApiHandler(app);
+        using var webSocketServer = new LocalWebSocketServer(apiHandler, app);
+        using var tcpServer = new LocalTcpServer(app, apiHandler);
+        if (!webSocketServer.Start())
+            tcpServer.Start();
+
         app.Run(new MainScene(app.SceneManager, app, _gatewayManager));
 
         _gatewayManager?.Dispose();

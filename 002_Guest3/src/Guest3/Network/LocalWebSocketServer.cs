@@ -281,6 +281,7 @@ public class LocalWebSocketServer : IDisposable
                     }
                     return JsonSerializer.Serialize(new { success = false, error = "INVALID_REQUEST", message = "Missing data (franchiseId required)" });
 
+                case "servers": return await _apiHandler.HandleServersAsync();
                 case "focus_request":
                     // 창을 최상단으로 가져오기 (모든 창 위에 표시)
                     if (_app != null)

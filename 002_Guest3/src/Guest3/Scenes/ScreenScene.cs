@@ -27,6 +27,9 @@ public class ScreenScene : IScene
     private readonly GatewayManager? _gatewayManager;
     private readonly IScene? _returnScene;
     private readonly ConfigManager _config = new();
+    private readonly HttpApiHandler _api;
+    private readonly object _leaveLock = new();
+    private Timer? _deductTimer;
     private RenderingPipeline? _pipeline;
     private DecodedVideoFrame? _newFrame;
     private DetailedStats? _stats;
@@ -62,6 +65,7 @@ public class ScreenScene : IScene
         LoginNum = loginNum;
         SessionToken = sessionToken;
         RemainingMinutes = allowedMinutes;
+        _api = new HttpApiHandler(app);
         _returnScene = sceneManager.CurrentScene is LoadingScene or null ? null : sceneManager.CurrentScene;
     }
 
@@ -76,8 +80,8 @@ public class ScreenScene : IScene
         _pipeline.SetHardwareAcceleration(_config.GetBool("Settings", "GraphicsAccel", true));
         _pipeline.OnFrameReady += frame => Interlocked.Exchange(ref _newFrame, frame)?.Dispose();
         _pipeline.OnDetailedStats += stats => _stats = stats;
-        _pipeline.OnError += error => _app.ExecuteOnMainThread(() => Leave($"❌ {error}"));
-        _pipeline.OnDisconnected += () => _app.ExecuteOnMainThread(() => Leave("연결이 끊어졌습니다"));
+        _pipeline.OnError += error => Leave($"❌ {error}", "error");
+        _pipeline.OnDisconnected += () => Leave("연결이 끊어졌습니다", "connection_lost");
         if (_gatewayManager != null)
             _gatewayManager.OnForceDisconnect += OnForceDisconnect;
         _ = ConnectAsync();
@@ -88,10 +92,12 @@ public class ScreenScene : IScene
         var pipeline = _pipeline!;
         if (!pipeline.Initialize() || !await pipeline.ConnectAsync(ServerIp, ServerPort, SessionToken))
         {
-            _app.ExecuteOnMainThread(() => Leave($"❌ {ServerIp}:{ServerPort} 연결 실패"));
+            Leave($"❌ {ServerIp}:{ServerPort} 연결 실패", "error");
             return;
         }
         pipeline.SetAudioEnabled(_config.GetBool("Settings", "Sound", true));
+        if (!string.IsNullOrEmpty(SessionToken))
+            _deductTimer = new Timer(_ => _ = DeductTimeAsync(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
         _app.ExecuteOnMainThread(() =>
         {
             ConnectedTime = DateTime.Now;
@@ -103,20 +109,34 @@ public class ScreenScene : IScene
     private void OnForceDisconnect(ForceDisconnectData data)
     {
         Console.WriteLine($"[ScreenScene] Force disconnect: {data.Reason} - {data.Message}");
-        _app.ExecuteOnMainThread(() => Leave(data.Message));
+        Leave(data.Message, data.Reason);
+    }
+
+    // One minute of the session's play time, through the portal; the session ends when the portal says so
+    private async Task DeductTimeAsync()
+    {
+        var (success, remainingMinutes, shouldDisconnect) = await _api.DeductTimeAsync(SessionToken!);
+        if (success) RemainingMinutes = remainingMinutes;
+        if (shouldDisconnect) Leave("남은 시간이 없습니다", "time_expired");
     }
 
     public void Disconnect()
     {
-        Leave("연결을 종료했습니다");
+        Leave("연결을 종료했습니다", "user");
     }
 
-    // Ends the session and shows why, then goes back to the scene it came from
-    private void Leave(string message)
+    // Ends the session (the portal is told) and shows why, then goes back to the scene it came from
+    private void Leave(string message, string reason)
     {
-        if (IsDisconnecting) return;
-        IsDisconnecting = true;
+        lock (_leaveLock)
+        {
+            if (IsDisconnecting) return;
+            IsDisconnecting = true;
+        }
         _status = message;
+        _deductTimer?.Dispose();
+        if (!string.IsNullOrEmpty(SessionToken))
+            _ = _api.DisconnectAsync(SessionToken, reason);
         _leaveAt = DateTime.UtcNow.AddSeconds(2);
         Console.WriteLine($"[ScreenScene] Leaving: {message}");
         var pipeline = _pipeline;
@@ -229,7 +249,7 @@ public class ScreenScene : IScene
     {
         if (_gatewayManager != null)
             _gatewayManager.OnForceDisconnect -= OnForceDisconnect;
-        if (!IsDisconnecting) Leave("");
+        Leave("", "user");
         Console.WriteLine("👋 [ScreenScene] Exited");
     }
 }
