@@ -56,7 +56,7 @@ public class LocalApiTests(StandInsFixture servers)
     static string Error(JsonElement e) => e.GetProperty("error").GetString()!;
 
     [Fact]
-    public async Task WebSocket_AnswersEachEvent_Broadcasts_AndRejectsUnknownAndMalformedMessages()
+    public async Task WebSocket_AnswersEachEvent_RefusesAnUnpaidConnect_Broadcasts_AndRejectsUnknownAndMalformedMessages()
     {
         using var host = new HostRun("--gateway", "PC-SEOUL-01");
         host.WaitFor("Registered with the gateway");
@@ -74,25 +74,14 @@ public class LocalApiTests(StandInsFixture servers)
         Assert.Equal("UNKNOWN_EVENT", Error(await Ask(ws, """{"event":"dance"}""")));
         Assert.Equal("PROCESSING_ERROR", Error(await Ask(ws, "{not json")));
 
-        await server.BroadcastAsync("sessionEnded", new { reason = "time_expired" });
-        var pushed = await Receive(ws);
-        Assert.Equal(("sessionEnded", "time_expired"), (pushed.GetProperty("eventName").GetString(), pushed.GetProperty("data").GetProperty("reason").GetString()));
-    }
-
-    [Fact]
-    public async Task ConnectWithAuth_ForAnUnpaidUser_AnswersNoTimeBalance()
-    {
-        using var host = new HostRun("--gateway", "PC-SEOUL-01");
-        host.WaitFor("Registered with the gateway");
-        var (app, handler) = await App();
-        using var server = new LocalWebSocketServer(handler, app);
-        Assert.True(server.Start());
-        using var ws = await WebSocketClient();
-
         var token = await Login("player1@pc.example");
         var answer = await Ask(ws, $$$"""{"event":"connectWithAuth","data":{"uniqueId":"1001","token":"{{{token}}}"}}""");
         Assert.Equal("NO_TIME_BALANCE", Error(answer));
         Assert.Null(app.SceneManager.CurrentScene);
+
+        await server.BroadcastAsync("sessionEnded", new { reason = "time_expired" });
+        var pushed = await Receive(ws);
+        Assert.Equal(("sessionEnded", "time_expired"), (pushed.GetProperty("eventName").GetString(), pushed.GetProperty("data").GetProperty("reason").GetString()));
     }
 
     [Fact]
