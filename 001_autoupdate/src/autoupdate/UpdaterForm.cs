@@ -369,7 +369,7 @@ public class UpdaterForm : Form
     private async Task CloseProcess(string processName)
     {
         UpdateStatus($"Closing {processName}...");
-        var processes = System.Diagnostics.Process.GetProcesses();
+        var processes = System.Diagnostics.Process.GetProcessesByName(processName);
 
         foreach (var process in processes)
         {
