@@ -2,7 +2,7 @@
 # Installs what the build, the tests and the programs need on Debian. Safe to run again.
 set -euo pipefail
 
-packages="mono-complete libgdiplus xvfb xdotool ffmpeg fonts-nanum"
+packages="mono-complete libgdiplus xvfb xdotool ffmpeg fonts-nanum libgl1-mesa-dri"
 missing=""
 for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then

@@ -160,6 +160,7 @@ namespace ZalmeTro.Guest.Clipboard
                         Console.WriteLine($"[CLIPBOARD] Text copied: {text.Length} chars");
                         SendClipboardPacket(clipboardPacket);
                     }
+                    else if (isEcho) _lastText = text;
                 }
             }
             catch (Exception ex)

@@ -615,7 +615,6 @@ public sealed class RenderingPipeline : IDisposable
         _totalPacketsReceived++;
         _totalBytesReceived += frameData.Length;
         _bytesInLastSecond += frameData.Length;
-        _framesInLastSecond++;
         _packetsReceived++;
         _bytesReceived += frameData.Length;
 
