@@ -15,7 +15,7 @@ public class AudioTests
         int size = OpusCodecFactory.CreateEncoder(48000, 2).Encode(pcm, 960, packet, packet.Length);
 
         using var player = new AudioPlayer();
-        player.Initialize();  // off Windows it fails at WinMM, after the decoder and the buffer exist
+        player.Initialize();  // off Windows it plays to the sound device's stand-in (stubs/WindowsDesktop)
         player.ProcessAudioPacket(packet[..size]);
 
         Assert.Equal(TimeSpan.FromMilliseconds(20), player.GetBufferedDuration());
