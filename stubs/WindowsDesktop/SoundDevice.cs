@@ -39,13 +39,11 @@ namespace NAudio.Wave
 
         public void Play()
         {
-            if (PlaybackState == PlaybackState.Stopped)
-            {
-                _thread = new Thread(PlaybackLoop) { IsBackground = true };
-                PlaybackState = PlaybackState.Playing;
-                _thread.Start();
-            }
+            var stopped = PlaybackState == PlaybackState.Stopped;
             PlaybackState = PlaybackState.Playing;
+            if (!stopped) return;
+            _thread = new Thread(PlaybackLoop) { IsBackground = true };
+            _thread.Start();
         }
 
         public void Pause() => PlaybackState = PlaybackState.Paused;
