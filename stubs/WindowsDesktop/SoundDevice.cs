@@ -7,18 +7,14 @@ namespace System.Media
     public class SoundPlayer : IDisposable
     {
         private readonly string _soundLocation;
-        private byte[]? _data;
 
         public SoundPlayer(string soundLocation) => _soundLocation = soundLocation;
 
-        public void Load() => _data = File.ReadAllBytes(_soundLocation);
+        public void Load() => File.ReadAllBytes(_soundLocation);
 
-        public void Play()
-        {
-            if (_data == null) Load();
-        }
+        public void Play() { }
 
-        public void Dispose() => _data = null;
+        public void Dispose() { }
     }
 }
 
