@@ -14,26 +14,13 @@ public class AutoUpdateTests : IClassFixture<Desktop>
     public void Update_DownloadsEveryListedFile_AndRestartsTarget()
     {
         var target = Desktop.MakeTarget(Path.Combine(_dir, "app"));
-        int port = FreePort();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                var ctx = await server.GetContextAsync();
-                var body = System.Text.Encoding.UTF8.GetBytes("content of " + ctx.Request.Url!.AbsolutePath);
-                ctx.Response.OutputStream.Write(body);
-                ctx.Response.Close();
-            }
-        });
-        var otherDir = Path.Combine(_dir, "elsewhere");
+        using var server = Serve(out int port);
+        var otherDir = Path.Combine(_dir, "app", "data");
         File.WriteAllLines(Path.Combine(_dir, "app", "new.upt"), new[]
         {
             "1.2.3", "2",
             $"http://127.0.0.1:{port}/files/", "{app}/lib", "one.dll",
-            $"http://127.0.0.1:{port}/other/", otherDir, "two.txt",
+            $"http://127.0.0.1:{port}/other/", "{app}/data", "two.txt",
         });
 
         using var updater = _desktop.StartAutoUpdate(target);
@@ -41,6 +28,25 @@ public class AutoUpdateTests : IClassFixture<Desktop>
         Assert.Equal("content of /files/one.dll", File.ReadAllText(Path.Combine(_dir, "app", "lib", "one.dll")));
         Assert.Equal("content of /other/two.txt", File.ReadAllText(Path.Combine(otherDir, "two.txt")));
         Assert.True(updater.WaitForExit(15000));
+    }
+
+    [Fact]
+    public void Update_WithFolderOutsideApp_ShowsError_AndWritesNothingThere()
+    {
+        var target = Desktop.MakeTarget(Path.Combine(_dir, "app"));
+        using var server = Serve(out int port);
+        File.WriteAllLines(Path.Combine(_dir, "app", "new.upt"), new[] { "1.2.3", "1", $"http://127.0.0.1:{port}/", "{app}/../elsewhere", "two.txt" });
+
+        using var updater = _desktop.StartAutoUpdate(target);
+        try
+        {
+            Assert.True(_desktop.WaitForWindow("Update Error", TimeSpan.FromSeconds(60)));
+            Assert.False(Directory.Exists(Path.Combine(_dir, "elsewhere")));
+        }
+        finally
+        {
+            updater.Kill();
+        }
     }
 
     [Fact]
@@ -95,6 +101,26 @@ public class AutoUpdateTests : IClassFixture<Desktop>
         {
             updater.Kill();
         }
+    }
+
+    // Answers every GET with "content of <path>".
+    static HttpListener Serve(out int port)
+    {
+        port = FreePort();
+        var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var ctx = await server.GetContextAsync();
+                var body = System.Text.Encoding.UTF8.GetBytes("content of " + ctx.Request.Url!.AbsolutePath);
+                ctx.Response.OutputStream.Write(body);
+                ctx.Response.Close();
+            }
+        });
+        return server;
     }
 
     static int FreePort()

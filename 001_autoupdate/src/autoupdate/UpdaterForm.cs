@@ -266,7 +266,10 @@ public class UpdaterForm : Form
                 path = path.Replace("{app}", _targetExeDir);
 
                 string fullUrl = url + fileName;
-                string localPath = Path.Combine(path, fileName);
+                string localPath = Path.GetFullPath(Path.Combine(path, fileName));
+                string appDir = Path.GetFullPath(_targetExeDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!localPath.StartsWith(appDir, StringComparison.Ordinal))
+                    throw new InvalidDataException($"{localPath} is outside the application folder");
 
                 UpdateStatus($"📦 Downloading file {i + 1} of {fileCount}");
                 UpdateFile($"Downloading {fileName}...");
