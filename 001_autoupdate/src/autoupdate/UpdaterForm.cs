@@ -127,7 +127,36 @@ public class UpdaterForm : Form
     {
         try
         {
-            // Check if data.zip exists and extract it first
+            UpdateStatus("🔄 Closing application...");
+            UpdateFile("Gracefully shutting down all processes");
+            _progressBar.Style = ProgressBarStyle.Marquee;
+
+            string processName = Path.GetFileNameWithoutExtension(_targetExePath).ToLower();
+
+            bool closed = await CloseProcessCompletely(processName);
+
+            if (!closed)
+            {
+                var result = MessageBox.Show(
+                    $"⚠️ Unable to close {processName}.\n\nThe application may be busy or unresponsive.\nDo you want to force restart?",
+                    "Restart Warning",
+                    MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Warning);
+
+                if (result == DialogResult.No)
+                {
+                    UpdateStatus("❌ Restart cancelled by user");
+                    await Task.Delay(1000);
+                    Application.Exit();
+                    return;
+                }
+
+                UpdateStatus("⚡ Force closing application...");
+                await CloseProcess(processName);
+                await Task.Delay(500);
+            }
+
+            // Check if data.zip exists and extract it, now that the application is closed
             string dataZipPath = Path.Combine(_targetExeDir, "data.zip");
             if (File.Exists(dataZipPath))
             {
@@ -156,34 +185,6 @@ public class UpdaterForm : Form
                     UpdateFile($"Warning: Failed to extract data.zip - {ex.Message}");
                     await Task.Delay(1500);
                 }
-            }
-
-            UpdateStatus("🔄 Closing application...");
-            UpdateFile("Gracefully shutting down all processes");
-            _progressBar.Style = ProgressBarStyle.Marquee;
-
-            string processName = Path.GetFileNameWithoutExtension(_targetExePath).ToLower();
-
-            bool closed = await CloseProcessCompletely(processName);
-
-            if (!closed)
-            {
-                var result = MessageBox.Show(
-                    $"⚠️ Unable to close {processName}.\n\nThe application may be busy or unresponsive.\nDo you want to force restart?",
-                    "Restart Warning",
-                    MessageBoxButtons.YesNo,
-                    MessageBoxIcon.Warning);
-
-                if (result == DialogResult.No)
-                {
-                    UpdateStatus("❌ Restart cancelled by user");
-                    await Task.Delay(1000);
-                    Application.Exit();
-                    return;
-                }
-
-                UpdateStatus("⚡ Force closing application...");
-                await Task.Delay(500);
             }
 
             UpdateStatus("✅ Application closed successfully");
@@ -391,7 +392,10 @@ public class UpdaterForm : Form
                         await Task.Run(() => process.WaitForExit(2000));
                     }
                 }
-                catch { }
+                catch
+                {
+                    if (!process.HasExited) throw;
+                }
             }
         }
 
