@@ -122,5 +122,19 @@ public class SessionTests
         var stats = peer.WaitFor(PacketType.FecStats, 3000);
         Assert.Equal(8, stats.Length);
         Assert.Equal((0f, 0), (BitConverter.ToSingle(stats, 0), BitConverter.ToInt32(stats, 4)));
+
+        // Frames given up with a data packet missing are reported as lost
+        for (uint n = 2; n <= 12; n++) SendFec(server, client, 0, n, 0, 2, false, new[] { (byte)n });
+        var lossy = Enumerable.Range(0, 3).Select(_ => peer.WaitFor(PacketType.FecStats, 3000)).First(s => BitConverter.ToInt32(s, 4) > 0);
+        Assert.True(BitConverter.ToSingle(lossy, 0) > 0);
+
+        // A lost data packet is rebuilt from the parity packets (two, the transport's default before the server reports its own)
+        var data = new List<byte[]> { "D"u8.ToArray(), "E"u8.ToArray(), "F"u8.ToArray() };
+        var parity = ZalmeTro.PcRoom.Network.ReedSolomonFEC.EncodeFEC(data, 2);
+        SendFec(server, client, 0, 13, 1, 3, false, data[1]);
+        SendFec(server, client, 0, 13, 2, 3, false, data[2]);
+        for (ushort k = 0; k < 2; k++) SendFec(server, client, 1, 13, k, 3, false, parity[k]);
+        Assert.True(frames.TryTake(out var recovered, 5000));
+        Assert.Equal(("DEF", 13u), (System.Text.Encoding.ASCII.GetString(recovered.Data), recovered.Number));
     }
 }

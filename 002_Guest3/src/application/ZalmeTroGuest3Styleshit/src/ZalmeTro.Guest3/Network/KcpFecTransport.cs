@@ -328,6 +328,21 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                         frameFecPackets[frameNumber][packetIndex] = payload;
                     }
 
+                    // Recover missing data packets from XOR parity once all of the server's parity packets are in
+                    var fecPackets = frameFecPackets[frameNumber];
+                    if (framePackets[frameNumber].Count < totalPackets && fecPackets.Count == _serverParityPackets && fecPackets.Keys.All(k => k < _serverParityPackets))
+                    {
+                        var (recovered, dataPackets) = ZalmeTro.PcRoom.Network.ReedSolomonFEC.DecodeFEC(
+                            Enumerable.Range(0, totalPackets).Select(i => framePackets[frameNumber].GetValueOrDefault((ushort)i)).ToList(),
+                            Enumerable.Range(0, fecPackets.Count).Select(k => fecPackets[(ushort)k]).ToList(),
+                            totalPackets);
+                        if (recovered)
+                        {
+                            _fecRecovered += totalPackets - framePackets[frameNumber].Count;
+                            for (ushort i = 0; i < totalPackets; i++) framePackets[frameNumber][i] = dataPackets[i];
+                        }
+                    }
+
                     // ✅ ASSEMBLE when we have as many distinct data packets as the frame's total
                     if (framePackets[frameNumber].Count == totalPackets)
                     {
@@ -525,7 +540,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
     }
 
     /// <summary>
-    /// Clean up frames that are too old (missing packets)
+    /// Clean up frames that are too old (missing packets), counting their missing data packets as lost
     /// </summary>
     private void CleanupOldFrames(
         System.Collections.Generic.Dictionary<uint, System.Collections.Generic.Dictionary<ushort, byte[]>> framePackets,
@@ -544,6 +559,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
 
             if (oldestFrame != uint.MaxValue)
             {
+                _packetsLost += frameTotalPackets[oldestFrame] - framePackets[oldestFrame].Count;
                 framePackets.Remove(oldestFrame);
                 frameFecPackets.Remove(oldestFrame);
                 frameTotalPackets.Remove(oldestFrame);
