@@ -125,6 +125,8 @@ public class KcpFecTransport : IVideoTransport, IDisposable
         catch (Exception ex)
         {
             OnError?.Invoke($"UDP+FEC start failed: {ex.Message}");
+            _udpClient?.Dispose();
+            _udpClient = null;
             return false;
         }
     }
@@ -260,7 +262,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                 // Check if packet is valid (null and size check already done above)
                 if (buffer?.Length >= PACKET_HEADER_SIZE)
                 {
-                    _packetsReceived++;
+                    Interlocked.Increment(ref _packetsReceived);
 
                     // Parse packet header
                     byte isFec = buffer[0];
@@ -288,7 +290,8 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                         frameTotalPacketsExpected.Clear();
                         frameReceivedDataCount.Clear();
                         lastProcessedFrame = 0; // Reset for normal processing
-                        _waitingForKeyframeAfterReset = false; // Reset keyframe wait state
+                        _waitingForKeyframeAfterReset = true; // Wait for a keyframe before delivering again
+                        _keyframeWaitStartTime = DateTime.UtcNow;
                         lastFrameResetTime = DateTime.UtcNow;
                     }
 
@@ -333,7 +336,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                     if (framePackets[frameNumber].Count < totalPackets && fecPackets.Count == _serverParityPackets && fecPackets.Keys.All(k => k < _serverParityPackets))
                     {
                         var (recovered, dataPackets) = ZalmeTro.PcRoom.Network.ReedSolomonFEC.DecodeFEC(
-                            Enumerable.Range(0, totalPackets).Select(i => framePackets[frameNumber].GetValueOrDefault((ushort)i)).ToList(),
+                            Enumerable.Range(0, totalPackets).Select(i => framePackets[frameNumber].GetValueOrDefault((ushort)i)!).ToList(),
                             Enumerable.Range(0, fecPackets.Count).Select(k => fecPackets[(ushort)k]).ToList(),
                             totalPackets);
                         if (recovered)
@@ -358,7 +361,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                             int expectedTotal = frameTotalPacketsExpected.TryGetValue(frameNumber, out int et) ? et : 0;
                             int receivedData = frameReceivedDataCount.TryGetValue(frameNumber, out int rc) ? rc : 0;
                             int packetsLostForFrame = Math.Max(0, expectedTotal - receivedData);
-                            _packetsLost += packetsLostForFrame;
+                            Interlocked.Add(ref _packetsLost, packetsLostForFrame);
 
                             bool keyframeFlag = frameIsKeyframe.TryGetValue(frameNumber, out bool kf) && kf;
 
@@ -388,6 +391,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                                     frameIsKeyframe.Remove(frameNumber);
                                     frameTotalPacketsExpected.Remove(frameNumber);
                                     frameReceivedDataCount.Remove(frameNumber);
+                                    lastProcessedFrame = frameNumber; // its later packets are dropped like a delivered frame's
                                     OnFrameSkipped?.Invoke();
                                     continue;
                                 }
@@ -413,7 +417,8 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                     }
 
                     // Clean up old frames
-                    CleanupOldFrames(framePackets, frameFecPackets, frameTotalPackets);
+                    CleanupOldFrames(framePackets, frameFecPackets, frameTotalPackets,
+                        frameReceiveStartTime, frameIsKeyframe, frameTotalPacketsExpected, frameReceivedDataCount);
                 }
             }
             catch (SocketException ex)
@@ -545,7 +550,8 @@ public class KcpFecTransport : IVideoTransport, IDisposable
     private void CleanupOldFrames(
         System.Collections.Generic.Dictionary<uint, System.Collections.Generic.Dictionary<ushort, byte[]>> framePackets,
         System.Collections.Generic.Dictionary<uint, System.Collections.Generic.Dictionary<ushort, byte[]>> frameFecPackets,
-        System.Collections.Generic.Dictionary<uint, ushort> frameTotalPackets)
+        System.Collections.Generic.Dictionary<uint, ushort> frameTotalPackets,
+        params System.Collections.IDictionary[] otherFrameState)
     {
         // Remove the oldest frame when more than 10 frames are pending
         if (framePackets.Count > 10)
@@ -559,10 +565,11 @@ public class KcpFecTransport : IVideoTransport, IDisposable
 
             if (oldestFrame != uint.MaxValue)
             {
-                _packetsLost += frameTotalPackets[oldestFrame] - framePackets[oldestFrame].Count;
+                Interlocked.Add(ref _packetsLost, frameTotalPackets[oldestFrame] - framePackets[oldestFrame].Count);
                 framePackets.Remove(oldestFrame);
                 frameFecPackets.Remove(oldestFrame);
                 frameTotalPackets.Remove(oldestFrame);
+                foreach (var state in otherFrameState) state.Remove(oldestFrame);
                 Console.WriteLine($"[UDP+FEC] Cleaned up incomplete frame {oldestFrame}");
             }
         }
@@ -609,19 +616,21 @@ public class KcpFecTransport : IVideoTransport, IDisposable
             // Calculate recent loss ratio from packets received in this window
             // Reset counters every second (handled at end of this window)
             // Include zero-loss samples so server decays back to min parity
-            double lossRatio = _packetsReceived > 0 ? (100.0 * _packetsLost) / (_packetsReceived + _packetsLost) : 0.0;
+            int packetsLost = _packetsLost, packetsReceived = _packetsReceived;
+            double lossRatio = packetsReceived > 0 ? (100.0 * packetsLost) / (packetsReceived + packetsLost) : 0.0;
 
             // Pack: LostRatioPercent(4B) + Lost(4B) = 8 bytes
             byte[] payload = new byte[8];
             BitConverter.GetBytes((float)lossRatio).CopyTo(payload, 0);
-            BitConverter.GetBytes(_packetsLost).CopyTo(payload, 4);
+            BitConverter.GetBytes(packetsLost).CopyTo(payload, 4);
 
             _tcpConnection.SendPacketAsync(ZalmeTro.Network.Protocol.PacketType.FecStats, payload);
 
-            // Reset counters for fresh windowed measurement
-            _packetsLost = 0;
-            _packetsReceived = 0;
+            // Reset counters for fresh windowed measurement (keeping what the receive thread counted meanwhile)
+            Interlocked.Add(ref _packetsLost, -packetsLost);
+            Interlocked.Add(ref _packetsReceived, -packetsReceived);
             _lastStatsResetTime = DateTime.UtcNow;
+            _statsStartTime = _lastStatsResetTime;
         }
         catch (Exception ex)
         {
