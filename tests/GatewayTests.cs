@@ -64,14 +64,21 @@ public class GatewayTests(StandInsFixture servers)
         using var guest = await Guest("player2@pc.example");
         var token = await Login("player2@pc.example");
         var refused = new TaskCompletionSource<string>();
-        guest.RequestConnectWithAuth(pc.UniqueId, token, _ => refused.TrySetResult("connect info"), error => refused.TrySetResult(error));
+        var stale = new List<string>();
+        guest.RequestConnectWithAuth(pc.UniqueId, token, _ => stale.Add("first: connect info"), error => refused.TrySetResult(error));
         Assert.Contains("NO_TIME_BALANCE", await refused.Task.WaitAsync(Wait));
 
         servers.Portal.Credit("player2@pc.example", 60);
         var info = new TaskCompletionSource<ConnectInfo>();
-        guest.RequestConnectWithAuth(pc.UniqueId, token, connectInfo => info.TrySetResult(connectInfo));
+        guest.RequestConnectWithAuth(pc.UniqueId, token, connectInfo => info.TrySetResult(connectInfo), error => stale.Add("second: " + error));
         var connect = await info.Task.WaitAsync(Wait);
         Assert.Equal((1001L, "127.0.0.1", 7555, 60), (connect.TargetUniqueId, connect.Ip, connect.Port, connect.AllowedMinutes));
+
+        // A later request's error reaches that request alone
+        var offline = new TaskCompletionSource<string>();
+        guest.RequestConnectWithAuth(1002, token, _ => { }, error => offline.TrySetResult(error));
+        Assert.Contains("PC_OFFLINE", await offline.Task.WaitAsync(Wait));
+        Assert.Empty(stale);
     }
 
     [Fact]

@@ -225,18 +225,20 @@ namespace ZalmeTro.Guest.Network
 
             // 일회성 이벤트 핸들러
             Action<ConnectInfo>? handler = null;
+            Action<string>? errorHandler = null;
             handler = (ConnectInfo info) =>
             {
                 if (handler != null) _gateway.OnConnectInfo -= handler;
+                if (errorHandler != null) _gateway.OnError -= errorHandler;
                 onConnectInfo?.Invoke(info);
             };
 
-            Action<string>? errorHandler = null;
             if (onError != null)
             {
                 errorHandler = (string error) =>
                 {
                     if (errorHandler != null) _gateway.OnError -= errorHandler;
+                    if (handler != null) _gateway.OnConnectInfo -= handler;
                     onError?.Invoke(error);
                 };
                 _gateway.OnError += errorHandler;
