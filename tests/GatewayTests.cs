@@ -164,5 +164,6 @@ public class GatewayTests(StandInsFixture servers)
         while (guest.UniqueId == first && DateTime.UtcNow < end) await Task.Delay(200);
         Assert.True(guest.IsConnected);
         Assert.NotEqual(first, guest.UniqueId);
+        Assert.Equal("", servers.Gateway.LoginIdOf(guest.UniqueId));
     }
 }

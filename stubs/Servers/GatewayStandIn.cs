@@ -63,6 +63,9 @@ public sealed class GatewayStandIn
     // The gateway drops a device's connection.
     public void Drop(long uniqueId) => _devices[uniqueId].Tcp.Close();
 
+    // The LoginId a device registered with ("" for an anonymous guest).
+    public string? LoginIdOf(long uniqueId) => _devices[uniqueId].Info?.LoginId;
+
     async Task ServeAsync(Device d)
     {
         try

@@ -419,7 +419,7 @@ namespace ZalmeTro.Guest.Network
                     return;
 
                 Console.WriteLine($"[Gateway] Attempting to reconnect...");
-                await ConnectAndRegisterAsync(_gatewayHost, _gatewayPort, _userEmail);
+                await (_userEmail == null ? ConnectAnonymousAsync(_gatewayHost, _gatewayPort) : ConnectAndRegisterAsync(_gatewayHost, _gatewayPort, _userEmail));
             }, null, TimeSpan.FromSeconds(10), Timeout.InfiniteTimeSpan);
         }
 
