@@ -144,7 +144,7 @@ public sealed class GatewayStandIn
                     });
                 break;
 
-            case "IDLE_IDLE_PC_REQ":
+            case "IDLE_PC_REQ":
                 var idle = _pcs.FirstOrDefault(p => _devices.ContainsKey(p.UniqueId));
                 if (idle == null)
                     Error(d, "NO_IDLE_PC", "No PC is free");

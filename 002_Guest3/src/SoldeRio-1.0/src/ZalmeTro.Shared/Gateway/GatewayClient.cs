@@ -69,7 +69,7 @@ namespace ZalmeTro.Shared.Gateway
         // Without a token the gateway answers with the PC's PeerInfo (PC_INFO_RESP)
         public void GetClientInfo(long targetUniqueId) => Send("CONNECT_CLIENT_INFO_REQ", new { TargetUniqueId = targetUniqueId });
 
-        public void RequestIdleClient(string loginId) => Send("IDLE_IDLE_PC_REQ", new { LoginId = loginId });
+        public void RequestIdleClient(string loginId) => Send("IDLE_PC_REQ", new { LoginId = loginId });
 
         public void TryConnect(long srcUniqueId, long targetUniqueId, int localPort) =>
             Send("CONNECT_CMD", new { SrcUniqueId = srcUniqueId, TargetUniqueId = targetUniqueId, Port = localPort });

@@ -249,7 +249,7 @@ namespace ZalmeTro.Guest.Network
         }
 
         /// <summary>
-        /// 유휴 PC 요청 (IDLE_IDLE_PC_REQ)
+        /// 유휴 PC 요청 (IDLE_PC_REQ)
         /// </summary>
         public void RequestIdlePC(string loginId)
         {
