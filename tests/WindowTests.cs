@@ -101,6 +101,7 @@ public class WindowTests(StandInsFixture servers)
         Assert.Equal((1001, 30), (((ScreenScene)app.SceneManager.CurrentScene!).ConnectedUniqueId, ((ScreenScene)app.SceneManager.CurrentScene!).RemainingMinutes));
         Close(app, loop);
 
+        Assert.DoesNotContain("player3pw", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText("credentials.dat"))));
         var again = new LoginScene(app.SceneManager, app);
         again.OnEnter();
         Assert.Equal(("player3@pc.example", "player3pw"), ((string)Get(again, "_userId")!, (string)Get(again, "_password")!));

@@ -2,6 +2,7 @@ using ImGuiNET;
 using System;
 using System.IO;
 using System.Numerics;
+using System.Security.Cryptography;
 using ZalmeTro.Guest.App;
 using ZalmeTro.Guest.Network;
 
@@ -187,6 +188,7 @@ namespace ZalmeTro.Guest.Scenes
 
                 if (!connected)
                 {
+                    _errorMessage = "게이트웨이 연결에 실패했습니다.";
                     _isLoggingIn = false;
                     gatewayManager.Dispose();
                     return;
@@ -216,14 +218,14 @@ namespace ZalmeTro.Guest.Scenes
         }
 
         // ============================================================
-        // 자격증명 저장/로드 (Base64)
+        // 자격증명 저장/로드 (DPAPI, Base64)
         // ============================================================
         private void SaveCredentials()
         {
             try
             {
                 var data = $"{_userId}|{_password}";
-                var encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(data));
+                var encoded = Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(data), null, DataProtectionScope.CurrentUser));
                 File.WriteAllText(CredentialsFile, encoded);
                 Console.WriteLine("[LoginScene] Credentials saved");
             }
@@ -240,8 +242,8 @@ namespace ZalmeTro.Guest.Scenes
                 if (File.Exists(CredentialsFile))
                 {
                     var encoded = File.ReadAllText(CredentialsFile);
-                    var data = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encoded));
-                    var parts = data.Split('|');
+                    var data = System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(encoded), null, DataProtectionScope.CurrentUser));
+                    var parts = data.Split('|', 2);
                     if (parts.Length == 2)
                     {
                         _userId = parts[0];
