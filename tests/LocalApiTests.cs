@@ -25,9 +25,10 @@ public class LocalApiTests(StandInsFixture servers)
         return (await api.LoginAsync(email, email.Split('@')[0] + "pw")).Token!;
     }
 
-    internal static async Task<ClientWebSocket> WebSocketClient()
+    internal static async Task<ClientWebSocket> WebSocketClient(string? origin = null)
     {
         var ws = new ClientWebSocket();
+        if (origin != null) ws.Options.SetRequestHeader("Origin", origin);
         await ws.ConnectAsync(new Uri($"ws://localhost:{LocalWebSocketServer.PORT}/"), default);
         return ws;
     }
@@ -56,7 +57,7 @@ public class LocalApiTests(StandInsFixture servers)
     static string Error(JsonElement e) => e.GetProperty("error").GetString()!;
 
     [Fact]
-    public async Task WebSocket_AnswersEachEvent_RefusesAnUnpaidConnect_Broadcasts_AndRejectsUnknownAndMalformedMessages()
+    public async Task WebSocket_AcceptsTheServicesPagesOnly_AnswersEachEvent_RefusesAnUnpaidConnect_Broadcasts_AndRejectsUnknownAndMalformedMessages()
     {
         using var host = new HostRun("--gateway", "PC-SEOUL-01");
         host.WaitFor("Registered with the gateway");
@@ -64,8 +65,10 @@ public class LocalApiTests(StandInsFixture servers)
         using var server = new LocalWebSocketServer(handler, app);
         Assert.True(server.Start());
         using var ws = await WebSocketClient();
+        using var launcher = await WebSocketClient("http://pc.portal.example");
+        await Assert.ThrowsAsync<WebSocketException>(() => WebSocketClient("http://other.example"));
 
-        Assert.Equal("ok", (await Ask(ws, """{"event":"health"}""")).GetProperty("status").GetString());
+        Assert.Equal("ok", (await Ask(launcher, """{"event":"health"}""")).GetProperty("status").GetString());
         Assert.False((await Ask(ws, """{"event":"status"}""")).GetProperty("connected").GetBoolean());
         var pcs = await Ask(ws, """{"event":"getPcList","data":{"franchiseId":"F100"}}""");
         Assert.Equal("1001", pcs.GetProperty("pcs")[0].GetProperty("uniqueId").GetString());

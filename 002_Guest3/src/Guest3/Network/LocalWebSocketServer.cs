@@ -25,6 +25,8 @@ public class LocalWebSocketServer : IDisposable
     private Task? _listenTask;
     private readonly List<WebSocket> _connectedClients = new();
     private readonly object _clientsLock = new();
+    // 웹 런처(서비스 사이트)의 페이지만 허용; Origin이 없는 요청은 브라우저가 아님
+    private static readonly string[] AllowedOrigins = { "http://pc.portal.example", "http://pc.service.example" };
 
     public LocalWebSocketServer(HttpApiHandler apiHandler, ImGuiApp? app = null)
     {
@@ -68,8 +70,14 @@ public class LocalWebSocketServer : IDisposable
             try
             {
                 var context = await _listener.GetContextAsync();
+                var origin = context.Request.Headers["Origin"];
 
-                if (context.Request.IsWebSocketRequest)
+                if (origin != null && !AllowedOrigins.Contains(origin))
+                {
+                    context.Response.StatusCode = 403;
+                    context.Response.Close();
+                }
+                else if (context.Request.IsWebSocketRequest)
                 {
                     // WebSocket 핸들러를 백그라운드에서 실행
                     _ = Task.Run(() => HandleWebSocketAsync(context), token);
