@@ -25,6 +25,7 @@ public class LocalWebSocketServer : IDisposable
     private Task? _listenTask;
     private readonly List<WebSocket> _connectedClients = new();
     private readonly object _clientsLock = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     // 웹 런처(서비스 사이트)의 페이지만 허용; Origin이 없는 요청은 브라우저가 아님
     private static readonly string[] AllowedOrigins = { "http://pc.portal.example", "http://pc.service.example" };
 
@@ -131,7 +132,17 @@ public class LocalWebSocketServer : IDisposable
 
             while (ws.State == WebSocketState.Open)
             {
-                var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                // 조각난 메시지는 EndOfMessage까지 모아서 처리 (버퍼가 차면 늘림)
+                var count = 0;
+                WebSocketReceiveResult result;
+                do
+                {
+                    if (count == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                    count += result.Count;
+                }
+                while (!result.EndOfMessage);
 
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
@@ -142,7 +153,7 @@ public class LocalWebSocketServer : IDisposable
 
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var message = Encoding.UTF8.GetString(buffer, 0, count);
                     Console.WriteLine($"[WebSocket] Received: {message.Substring(0, Math.Min(100, message.Length))}");
 
                     // 메시지 처리 및 응답
@@ -150,12 +161,17 @@ public class LocalWebSocketServer : IDisposable
 
                     // 응답 전송
                     var responseBytes = Encoding.UTF8.GetBytes(response);
-                    await ws.SendAsync(
-                        new ArraySegment<byte>(responseBytes),
-                        WebSocketMessageType.Text,
-                        true,
-                        CancellationToken.None
-                    );
+                    await _sendLock.WaitAsync();
+                    try
+                    {
+                        await ws.SendAsync(
+                            new ArraySegment<byte>(responseBytes),
+                            WebSocketMessageType.Text,
+                            true,
+                            CancellationToken.None
+                        );
+                    }
+                    finally { _sendLock.Release(); }
 
                     Console.WriteLine($"[WebSocket] Sent: {response.Substring(0, Math.Min(100, response.Length))}");
                 }
@@ -211,12 +227,17 @@ public class LocalWebSocketServer : IDisposable
             {
                 if (ws.State == WebSocketState.Open)
                 {
-                    await ws.SendAsync(
-                        new ArraySegment<byte>(messageBytes),
-                        WebSocketMessageType.Text,
-                        true,
-                        CancellationToken.None
-                    );
+                    await _sendLock.WaitAsync();
+                    try
+                    {
+                        await ws.SendAsync(
+                            new ArraySegment<byte>(messageBytes),
+                            WebSocketMessageType.Text,
+                            true,
+                            CancellationToken.None
+                        );
+                    }
+                    finally { _sendLock.Release(); }
                 }
             }
             catch (Exception ex)
