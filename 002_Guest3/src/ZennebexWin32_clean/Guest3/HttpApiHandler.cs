@@ -17,6 +17,7 @@ namespace ZalmeTro.Guest.Network
     {
         private readonly ImGuiApp _app;
         private readonly DateTime _startTime;
+        private int _connecting; // 1 while a connect runs, until its scene switch has run on the main thread
 
         public HttpApiHandler(ImGuiApp app)
         {
@@ -45,6 +46,7 @@ namespace ZalmeTro.Guest.Network
         /// </summary>
         public async Task<string> HandleConnectAsync(string requestBody)
         {
+            var connecting = false;
             try
             {
                 Console.WriteLine("[HttpApi] Connect request received");
@@ -85,9 +87,9 @@ namespace ZalmeTro.Guest.Network
 
                 Console.WriteLine($"[HttpApi] Connecting to UniqueId: {uniqueId}");
 
-                // Check if already connected
+                // Check if already connected (or another connect is under way)
                 var currentScene = _app.SceneManager?.CurrentScene;
-                if (currentScene is ScreenScene)
+                if (currentScene is ScreenScene || Interlocked.Exchange(ref _connecting, 1) == 1)
                 {
                     Console.WriteLine("[HttpApi] Already connected to another server");
                     return JsonConvert.SerializeObject(new
@@ -97,6 +99,7 @@ namespace ZalmeTro.Guest.Network
                         message = "이미 다른 서버에 연결되어 있습니다"
                     });
                 }
+                connecting = true;
 
                 // Case 1: LobbyScene exists - Use existing server list
                 if (currentScene is LobbyScene lobbyScene)
@@ -347,6 +350,12 @@ namespace ZalmeTro.Guest.Network
                     error = "INTERNAL_ERROR",
                     message = ex.Message
                 });
+            }
+            finally
+            {
+                // Runs on the main thread after a scene switch queued above, so a connect in between is refused
+                if (connecting)
+                    _app.ExecuteOnMainThread(() => Interlocked.Exchange(ref _connecting, 0));
             }
         }
 
