@@ -72,6 +72,9 @@ public class ChannelTests
         server.Send(Legacy(3, 0, 1, V, false, "next"u8.ToArray()), client);
         Assert.True(frames.TryTake(out var recovered, 5000));
         Assert.Equal("xxyyzz", System.Text.Encoding.ASCII.GetString(recovered.Data));
+        server.Send(Legacy(4, 0, 1, V, false, "last"u8.ToArray()), client);
+        Assert.True(frames.TryTake(out var next, 5000));
+        Assert.Equal("next", System.Text.Encoding.ASCII.GetString(next.Data));
     }
 
     [Fact]

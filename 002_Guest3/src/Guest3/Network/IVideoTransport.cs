@@ -238,6 +238,7 @@ public sealed class UdpVideoClient : IDisposable
                     if (success && frameData != null)
                     {
                         _framesReceived++;
+                        _consecutivePFrameLoss = 0;
                         OnFrameReceived?.Invoke(frameData, isKeyframe, (long)packet.Timestamp);
                     }         
                 }

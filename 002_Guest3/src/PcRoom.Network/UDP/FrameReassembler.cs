@@ -26,10 +26,16 @@ namespace ZalmeTro.PcRoom.Network
         {
             CleanupOldBuffers();
 
-            // First, return frames recovered by FEC.
+            // First, return frames recovered by FEC; the packet is still stored, and a frame it completes waits behind them.
             if (_recoveredFrames.Count > 0)
             {
                 var (frame, isKeyframe) = _recoveredFrames.Dequeue();
+                var waiting = _recoveredFrames;
+                _recoveredFrames = new Queue<(byte[], bool)>();
+                var stored = AddPacket(packet);
+                if (stored.frameComplete) waiting.Enqueue((stored.frame, stored.isKeyframe));
+                foreach (var recovered in _recoveredFrames) waiting.Enqueue(recovered);
+                _recoveredFrames = waiting;
                 return (true, frame, isKeyframe);
             }
 
@@ -271,6 +277,7 @@ namespace ZalmeTro.PcRoom.Network
         public void Reset()
         {
             _buffers.Clear();
+            _recoveredFrames.Clear();
             _lastCompletedFrame = 0;
         }
 
