@@ -76,6 +76,9 @@ public class PipelineTests
         while (last?.DecodedFrames is null or 0) Assert.True(stats.TryTake(out last, 5000));
         Assert.Equal("640x360", last.Resolution);
         if (protocol == 1) host.WaitFor("UDP 11514 ping");
+        TimeSync.SetServerTimeOffset(1000, 0);  // every frame now reads a second late: still shown while no newer one waits
+        while (frames.TryTake(out _)) { }
+        Assert.True(frames.TryTake(out _, 5000));
 
         pipeline.Disconnect();
         host.WaitFor("ScreenEnd");
@@ -156,6 +159,11 @@ public class PipelineTests
 
         System.Windows.Forms.Clipboard.SetText("from the guest");
         Assert.Contains("\"from the guest\"", host.WaitFor("Clipboard Text from the client"));
+        pipeline.ClipboardMonitor.SetEnabled(false);
+        await Task.Delay(1000);
+        pipeline.ClipboardMonitor.SetEnabled(true);
+        System.Windows.Forms.Clipboard.SetText("after re-enabling");
+        Assert.Contains("\"after re-enabling\"", host.WaitFor("Clipboard Text from the client"));
 
         var names = new TaskCompletionSource<List<string>>();
         pipeline.OnClipboardFileNotification += n => names.TrySetResult(n);

@@ -42,7 +42,7 @@ namespace ZalmeTro.Guest.Clipboard
         /// </summary>
         public void Start()
         {
-            if (_monitorThread != null) return;
+            if (_monitorThread?.IsAlive == true) return;
             
             _enabled = true;
             _monitorThread = new Thread(MonitorLoop) { IsBackground = true, Name = "ClipboardMonitor" };
@@ -117,6 +117,7 @@ namespace ZalmeTro.Guest.Clipboard
         public void SetEnabled(bool enabled)
         {
             _enabled = enabled;
+            if (enabled) Start();
         }
 
         /// <summary>

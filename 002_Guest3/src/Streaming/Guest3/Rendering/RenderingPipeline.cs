@@ -640,8 +640,8 @@ public sealed class RenderingPipeline : IDisposable
         }
         else if (currentQueueSize > 0)
         {
-            // 스마트 드롭: 오래된 P-Frame만 모두 드롭, KeyFrame은 유지
-            // "줄어들어야 렉이 없는 것" 해결 → 큐에 항상 최신 프레임만 유지
+            // 스마트 드롭: 뒤에 KeyFrame이 있는 오래된 P-Frame만 드롭 (참조 체인 유지), KeyFrame은 유지
+            // "줄어들어야 렉이 없는 것" 해결 → 큐에 최신 KeyFrame 이후 프레임만 유지
             var items = new List<VideoFramePacket>();
 
             // 큐에서 모두 추출
@@ -650,15 +650,16 @@ public sealed class RenderingPipeline : IDisposable
             {
                 if (queuedPacket.IsKeyframe)
                 {
+                    droppedCount += items.RemoveAll(p => !p.IsKeyframe);  // 이 KeyFrame 앞의 P-Frame은 드롭
                     items.Add(queuedPacket);  // KeyFrame은 유지
                 }
                 else
                 {
-                    droppedCount++;  // P-Frame은 드롭
+                    items.Add(queuedPacket);  // P-Frame은 다음 KeyFrame까지 유지
                 }
             }
 
-            // KeyFrame을 다시 큐에 추가
+            // 남은 프레임을 다시 큐에 추가
             foreach (var item in items)
             {
                 _frameQueue.Enqueue(item);
@@ -1011,6 +1012,17 @@ public sealed class RenderingPipeline : IDisposable
         try
         {
             _useGpuPipe = enabled;
+            if (_decoder != null)
+            {
+                // Recreate the decoder for the new mode (before Initialize() the flag is all there is to change)
+                _decoder.Dispose();
+                _decoder = HardwareDecoderFactory.CreateDecoder(_codecName, _useGpuPipe, _d3d11Device);
+                _decoder.OnFrameDecoded += HandleFrameDecoded;
+                _decoder.OnError += (err) => OnError?.Invoke($"Decoder: {err}");
+                _decoder.OnLog += (log) => Console.WriteLine(log);
+                if (!_decoder.Initialize()) throw new InvalidOperationException("Failed to initialize decoder");
+                if (_d3d11Device != null) _decoder.SetD3D11Device(_d3d11Device);
+            }
             RequestIdrFrameAsync();
             return;
         }
@@ -1392,7 +1404,9 @@ public sealed class RenderingPipeline : IDisposable
             {
                 try
                 {
-                    var fullPath = System.IO.Path.Combine(packet.DestinationPath, file.RelativePath);
+                    var fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(packet.DestinationPath, file.RelativePath));
+                    if (!fullPath.StartsWith(System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(packet.DestinationPath)) + System.IO.Path.DirectorySeparatorChar))
+                        throw new InvalidOperationException("outside the destination folder");
 
                     if (file.IsDirectory)
                     {
@@ -1551,8 +1565,8 @@ public sealed class RenderingPipeline : IDisposable
 
         _currentE2ELatencyMs = e2eMs;
 
-            // Drop frames with latency too high
-            if (e2eMs > MAX_ACCEPTABLE_LATENCY_MS)
+            // Drop frames with latency too high while newer frames are waiting
+            if (e2eMs > MAX_ACCEPTABLE_LATENCY_MS && !_frameQueue.IsEmpty)
             {
                 _droppedFramesOld++;
                 _totalFramesDropped++;
@@ -1657,9 +1671,9 @@ public sealed class RenderingPipeline : IDisposable
 
                 // Query TCP assembler stats for drop estimation
                 var assemblerStats = _connection.GetAssemblerStats();
-                // Dropped = duplicate chunks + out-of-range chunks
+                // TCP drops = duplicate chunks + out-of-range chunks
                 var tcpDropCount = assemblerStats.DuplicateChunks + assemblerStats.OutOfRangeChunks;
-                _totalFramesDropped = tcpDropCount > int.MaxValue ? int.MaxValue : (int)tcpDropCount;
+                var tcpDropped = tcpDropCount > int.MaxValue ? int.MaxValue : (int)tcpDropCount;
 
                 // FEC stats from the video transport
                 var udpStats = _videoTransport?.GetStats();
@@ -1686,7 +1700,7 @@ public sealed class RenderingPipeline : IDisposable
                     PacketsReceived = _totalPacketsReceived,
                     TotalFrames = _totalFramesReceived,
                     DecodedFrames = _totalFramesDecoded,
-                    DroppedFrames = _totalFramesDropped,
+                    DroppedFrames = _totalFramesDropped + tcpDropped,
                     AssemblerCompletedFrames = assemblerStats.CompletedFrames,
                     AssemblerDuplicateChunks = assemblerStats.DuplicateChunks,
                     AssemblerOutOfRangeChunks = assemblerStats.OutOfRangeChunks,
@@ -1793,8 +1807,8 @@ public sealed class RenderingPipeline : IDisposable
             var arrivalTime = TimeSync.GetCurrentUnixMs();
             var queueDelayMs = arrivalTime - packet.EnqueueTimeMs;  // 큐 대기시간
             
-            // Drop stale non-key frames
-            if (queueDelayMs > MAX_QUEUE_LATENCY_MS && !packet.IsKeyframe)
+            // Drop stale non-key frames that a queued keyframe makes unneeded
+            if (queueDelayMs > MAX_QUEUE_LATENCY_MS && !packet.IsKeyframe && _frameQueue.Any(p => p.IsKeyframe))
             {
                 _droppedFramesByLatency++;
                 _totalFramesDropped++;
