@@ -39,11 +39,12 @@ namespace ZalmeTro.Guest.Audio
 
         public static void PlayClick()
         {
-            if (!_initialized || _clickSound == null) return;
+            var clickSound = _clickSound;
+            if (!_initialized || clickSound == null) return;
             try
             {
                 // Play async to avoid blocking Rendering thread
-                Task.Run(() => _clickSound.Play());
+                Task.Run(() => clickSound.Play());
             }
             catch { }
         }

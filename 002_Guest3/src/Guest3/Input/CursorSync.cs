@@ -62,7 +62,7 @@ public class CursorSync : IDisposable
         // Destruir todos los cursores cacheados
         foreach (var cursor in _cursorCache.Values)
         {
-            if (cursor != IntPtr.Zero)
+            if (cursor != IntPtr.Zero && cursor != _currentCursor)
             {
                 DestroyCursor(cursor);
             }

@@ -71,6 +71,7 @@ public sealed class TcpConnection : IDisposable
         catch (Exception ex)
         {
             OnError?.Invoke($"Connect failed: {ex.Message}");
+            _tcpClient?.Close();
             Disconnect();
             return false;
         }

@@ -37,6 +37,7 @@ public sealed class UdpInputClient : IDisposable
     {
         try
         {
+            Dispose();
             _udpClient = new UdpClient(0); // Bind to any available port
             _serverEndpoint = new IPEndPoint(IPAddress.Parse(host), port);
             _isConnected = true;
@@ -51,6 +52,7 @@ public sealed class UdpInputClient : IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"❌ UDP connect failed: {ex.Message}");
+            Dispose();
             return false;
         }
     }

@@ -35,6 +35,7 @@ public static class SingleInstance
     // Event handle for signaling existing instance to show its window
     private static EventWaitHandle? _showEvent;
     private static Action? _showWindowCallback;
+    private static Mutex? _mutex;
 
     /// <summary>
     /// Ensures only one instance of the application is running.
@@ -56,6 +57,7 @@ public static class SingleInstance
         }
 
         _showWindowCallback = showWindowCallback;
+        _mutex = mutex;
 
         // Create event to listen for signals from future launches.
         SetupEventListener(mutexName);

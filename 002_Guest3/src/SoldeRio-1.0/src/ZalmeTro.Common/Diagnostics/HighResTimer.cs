@@ -80,7 +80,8 @@ namespace ZalmeTro.Utils
         /// </summary>
         public static long GetAbsoluteMicroseconds()
         {
-            return GetTicks() * 1000000 / _frequency;
+            long ticks = GetTicks();
+            return ticks / _frequency * 1000000 + ticks % _frequency * 1000000 / _frequency;
         }
 
         /// <summary>
