@@ -254,6 +254,7 @@ public class UpdaterForm : Form
             await CloseProcess(processName);
 
             // Process files
+            string appDir = Path.GetFullPath(_targetExeDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             for (int i = 0; i < fileCount; i++)
             {
                 int baseIndex = 2 + (i * 3);
@@ -268,7 +269,6 @@ public class UpdaterForm : Form
 
                 string fullUrl = url + fileName;
                 string localPath = Path.GetFullPath(Path.Combine(path, fileName));
-                string appDir = Path.GetFullPath(_targetExeDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!localPath.StartsWith(appDir, StringComparison.Ordinal))
                     throw new InvalidDataException($"{localPath} is outside the application folder");
 

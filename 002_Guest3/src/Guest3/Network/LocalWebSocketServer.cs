@@ -161,17 +161,7 @@ public class LocalWebSocketServer : IDisposable
 
                     // 응답 전송
                     var responseBytes = Encoding.UTF8.GetBytes(response);
-                    await _sendLock.WaitAsync();
-                    try
-                    {
-                        await ws.SendAsync(
-                            new ArraySegment<byte>(responseBytes),
-                            WebSocketMessageType.Text,
-                            true,
-                            CancellationToken.None
-                        );
-                    }
-                    finally { _sendLock.Release(); }
+                    await SendTextAsync(ws, responseBytes);
 
                     Console.WriteLine($"[WebSocket] Sent: {response.Substring(0, Math.Min(100, response.Length))}");
                 }
@@ -227,17 +217,7 @@ public class LocalWebSocketServer : IDisposable
             {
                 if (ws.State == WebSocketState.Open)
                 {
-                    await _sendLock.WaitAsync();
-                    try
-                    {
-                        await ws.SendAsync(
-                            new ArraySegment<byte>(messageBytes),
-                            WebSocketMessageType.Text,
-                            true,
-                            CancellationToken.None
-                        );
-                    }
-                    finally { _sendLock.Release(); }
+                    await SendTextAsync(ws, messageBytes);
                 }
             }
             catch (Exception ex)
@@ -247,6 +227,24 @@ public class LocalWebSocketServer : IDisposable
         });
 
         await Task.WhenAll(tasks);
+    }
+
+    /// <summary>
+    /// 텍스트 메시지 전송: 응답과 브로드캐스트가 한 소켓에 동시에 보내지 않도록 한 번에 하나씩
+    /// </summary>
+    private async Task SendTextAsync(WebSocket ws, byte[] bytes)
+    {
+        await _sendLock.WaitAsync();
+        try
+        {
+            await ws.SendAsync(
+                new ArraySegment<byte>(bytes),
+                WebSocketMessageType.Text,
+                true,
+                CancellationToken.None
+            );
+        }
+        finally { _sendLock.Release(); }
     }
 
     private async Task<string> ProcessMessageAsync(string message)

@@ -1399,13 +1399,14 @@ public sealed class RenderingPipeline : IDisposable
 
             int savedCount = 0;
             long savedBytes = 0;
+            var destinationFolder = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(packet.DestinationPath)) + System.IO.Path.DirectorySeparatorChar;
 
             foreach (var file in packet.Files)
             {
                 try
                 {
                     var fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(packet.DestinationPath, file.RelativePath));
-                    if (!fullPath.StartsWith(System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(packet.DestinationPath)) + System.IO.Path.DirectorySeparatorChar))
+                    if (!fullPath.StartsWith(destinationFolder))
                         throw new InvalidOperationException("outside the destination folder");
 
                     if (file.IsDirectory)
