@@ -99,6 +99,7 @@ public sealed class RenderingPipeline : IDisposable
     // ==================== 렉 해결: 오래된 프레임 강제 드롭 ====================
     private const double MAX_ACCEPTABLE_LATENCY_MS = 100.0;  // 100ms 이상 오래된 프레임은 강제 드롭
     private int _droppedFramesOld = 0;
+    private bool _previousFrameDroppedOld;  // a late frame is never dropped right after another
     
     // ==================== 디코더 오류 시 자동 IDR 요청 (Parsec 스타일) ====================
     private int _consecutiveDecodeFailures = 0;
@@ -1566,9 +1567,10 @@ public sealed class RenderingPipeline : IDisposable
 
         _currentE2ELatencyMs = e2eMs;
 
-            // Drop frames with latency too high while newer frames are waiting
-            if (e2eMs > MAX_ACCEPTABLE_LATENCY_MS && !_frameQueue.IsEmpty)
+            // Drop frames with latency too high while newer frames are waiting, never two in a row (a steady high latency still shows video)
+            if (e2eMs > MAX_ACCEPTABLE_LATENCY_MS && !_frameQueue.IsEmpty && !_previousFrameDroppedOld)
             {
+                _previousFrameDroppedOld = true;
                 _droppedFramesOld++;
                 _totalFramesDropped++;
                 if ((_droppedFramesOld % 30) == 0 || _droppedFramesOld < 5)
@@ -1588,6 +1590,7 @@ public sealed class RenderingPipeline : IDisposable
 
         // ==================== Pull-first: enqueue to converter thread ====================
         // This moves CPU-heavy BGRA conversion off the UI thread (Parsec-style)
+        _previousFrameDroppedOld = false;
         _converterQueue.Enqueue(frame);
         _converterEvent.Set();
     }
