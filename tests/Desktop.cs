@@ -6,7 +6,7 @@ namespace ZalmeTro.Tests;
 public sealed class Desktop : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    public static readonly string AutoUpdateExe = Path.Combine(Root, "001_autoupdate/src/autoupdate/bin/Debug/net48/autoupdate.exe");
+    public static readonly string AutoUpdateExe = Path.Combine(Root, "src/autoupdate/bin/Debug/net48/autoupdate.exe");
 
     readonly Process _xvfb;
     public string Display { get; }
