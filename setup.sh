@@ -32,7 +32,7 @@ fi
 # FFmpeg 7.1's shared libraries (FFmpeg.AutoGen 7.1.1 binds them) from Remotion's compositor package on npm, renamed
 # to the versioned names FFmpeg.AutoGen loads from the app folder. It loads avutil and swresample before avcodec and
 # swscale, whose NEEDED entries (libavutil.so, ...) then match those SONAMEs. Guest3.csproj copies them to its output.
-ff="$(dirname "$0")/002_Guest3/ffmpeg"
+ff="$(dirname "$0")/src/Guest3/ffmpeg"
 if [ ! -f "$ff/libswscale.so.8" ]; then
   case "$(uname -m)" in x86_64) arch=x64 ;; aarch64) arch=arm64 ;; esac
   mkdir -p "$ff"

@@ -137,9 +137,9 @@ public class WindowTests(StandInsFixture servers)
     {
         using var desktop = new Desktop();
         var app = Directory.CreateTempSubdirectory("guest3-").FullName;
-        foreach (var file in Directory.GetFiles(Path.Combine(Desktop.Root, "002_Guest3/src/bin/Debug/net10.0"), "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(Path.Combine(Desktop.Root, "src/Guest3/bin/Debug/net10.0"), "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(app, Path.GetRelativePath(Path.Combine(Desktop.Root, "002_Guest3/src/bin/Debug/net10.0"), file));
+            var target = Path.Combine(app, Path.GetRelativePath(Path.Combine(Desktop.Root, "src/Guest3/bin/Debug/net10.0"), file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
