@@ -63,7 +63,7 @@ public sealed class RenderingPipeline : IDisposable
     private System.Threading.Timer _timeSyncTimer;  // Periodic TimeSync timer
     private readonly System.Collections.Concurrent.ConcurrentQueue<VideoFramePacket>
         _frameQueue = new(); // 스마트 드롭 지원 위해 ConcurrentQueue 유지 (쓰레드 세이프)
-    private byte[] _h264Buffer;  // Reusable frame buffer (resolution-based)
+    private byte[] _frameBuffer;  // Reusable frame buffer (resolution-based)
 
     // Latency measurement
     private double _currentServerLatencyMs = 0;     // capture → server send
@@ -96,7 +96,7 @@ public sealed class RenderingPipeline : IDisposable
     private int _droppedFramesByLatency = 0;
     private uint _lastVideoFrameNumber = 0;  // 마지막 비디오 프레임 번호
     
-    // ==================== 렉 해결: 오래된 프레임 강제 드롭 ====================
+    // ==================== 오래된 프레임 강제 드롭 ====================
     private const double MAX_ACCEPTABLE_LATENCY_MS = 100.0;  // 100ms 이상 오래된 프레임은 강제 드롭
     private int _droppedFramesOld = 0;
     private bool _previousFrameDroppedOld;  // a late frame is never dropped right after another
@@ -106,7 +106,7 @@ public sealed class RenderingPipeline : IDisposable
     private const int MAX_DECODE_FAILURES = 3;
     
     private DateTime _lastFrameReceivedTime = DateTime.MinValue;  // Frame freeze 감지용
-    private const int FRAME_WATCHDOG_INTERVAL_MS = 60000;  // 60초 after no frames
+    private const int FRAME_WATCHDOG_TIMEOUT_MS = 60000;  // 60초 after no frames
     private System.Threading.Timer _frameWatchdogTimer;
     private bool _watchdogEnabled = false;  // Watchdog 타이머 활성화 플래그
     
@@ -671,7 +671,7 @@ public sealed class RenderingPipeline : IDisposable
                 _droppedFramesByQueue += droppedCount;
                 _totalFramesDropped += droppedCount;
                 
-                if ((frameNumber % 30 == 1))
+                if (frameNumber % 30 == 1)
                 {
                     Console.WriteLine($"⚠️ [VIDEO] {droppedCount} old frames DROPPED (always show latest)");
                     Console.WriteLine($"   Queue: {currentQueueSize} → {items.Count}, Latest frame: #{frameNumber}");
@@ -905,7 +905,7 @@ public sealed class RenderingPipeline : IDisposable
 
         var elapsed = DateTime.UtcNow - _lastFrameReceivedTime;
         
-        if (elapsed.TotalMilliseconds >= FRAME_WATCHDOG_INTERVAL_MS)
+        if (elapsed.TotalMilliseconds >= FRAME_WATCHDOG_TIMEOUT_MS)
         {
             Console.WriteLine($"⚠️ [WATCHDOG] No frames for {elapsed.TotalSeconds:F1}s! Requesting reinitialization...");
             Console.WriteLine($"   Total packets received: {_totalPacketsReceived}");
@@ -1025,12 +1025,10 @@ public sealed class RenderingPipeline : IDisposable
                 if (_d3d11Device != null) _decoder.SetD3D11Device(_d3d11Device);
             }
             RequestIdrFrameAsync();
-            return;
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[PIPELINE] ❌ Reinit failed: {ex.Message}");
-            return;
         }
         finally
         {
@@ -1238,14 +1236,14 @@ public sealed class RenderingPipeline : IDisposable
                 // Falls back to calculation if not provided (older server versions)
                 if (serverInfo.MaxFrameSize > 0)
                 {
-                    _h264Buffer = new byte[serverInfo.MaxFrameSize];
+                    _frameBuffer = new byte[serverInfo.MaxFrameSize];
                     Console.WriteLine($"[PIPELINE] ✅ Allocated reusable frame buffer: {serverInfo.MaxFrameSize / 1024}KB");
                 }
                 else
                 {
                     // Fallback: calculate from resolution (NV12: 1.5 bytes per pixel)
                     int bufferSize = (serverInfo.Width * serverInfo.Height * 3) / 2;
-                    _h264Buffer = new byte[bufferSize];
+                    _frameBuffer = new byte[bufferSize];
                     Console.WriteLine($"[PIPELINE] ⚠️ MaxFrameSize not provided, allocated {bufferSize / 1024}KB");
                 }
 
@@ -1265,7 +1263,7 @@ public sealed class RenderingPipeline : IDisposable
             _bytesInLastSecond += data.Length;
             
             // Parse packet: [8 bytes: captureTimeUsUtc][8 bytes: serverSendTimeUsUtc][H.265 Frame]
-            byte[] h265Frame;
+            byte[] frame;
             long receivedTime = TimeSync.GetCurrentUnixMs();
             
             if (data.Length >= 16)
@@ -1278,11 +1276,11 @@ public sealed class RenderingPipeline : IDisposable
 
                 // Store server-captured timestamp for E2E latency calculation
                 _currentCaptureUtcTicks = serverCaptureTimeUsUtc;
-                h265Frame = data.Slice(16).ToArray();
+                frame = data.Slice(16).ToArray();
             }
             else
             {
-                h265Frame = data.ToArray();
+                frame = data.ToArray();
                 _currentCaptureUtcTicks = 0;
                 _currentServerLatencyMs = 0;
                 _currentNetworkLatencyMs = 0;
@@ -1290,7 +1288,7 @@ public sealed class RenderingPipeline : IDisposable
             
             // Decode frame directly from TCP (no queue delay)
             var decodeStartMs = TimeSync.GetHighPrecisionUnixMs();
-            var success = _decoder.DecodePacket(h265Frame, h265Frame.Length, _currentCaptureUtcTicks);
+            var success = _decoder.DecodePacket(frame, frame.Length, _currentCaptureUtcTicks);
             var decodeEndMs = TimeSync.GetHighPrecisionUnixMs();
             _currentDecodeLatencyMs = decodeEndMs - decodeStartMs;
             
@@ -1670,9 +1668,6 @@ public sealed class RenderingPipeline : IDisposable
                 // Current FPS from stats loop
                 var currentFps = elapsed > 0 ? _framesInLastSecond / elapsed : 0.0;
 
-                // Connection speed = current bitrate
-                long connectionSpeed = avgBitrate;
-
                 // Query TCP assembler stats for drop estimation
                 var assemblerStats = _connection.GetAssemblerStats();
                 // TCP drops = duplicate chunks + out-of-range chunks
@@ -1685,8 +1680,8 @@ public sealed class RenderingPipeline : IDisposable
                 var fecLost = udpStats?.PacketsLost ?? 0;
                 var fecRecovered = udpStats?.FecRecovered ?? 0;
                 // Percentages
-                var fecLossRate = fecTotal > 0 ? ((double)fecLost / fecTotal) * MAX_ACCEPTABLE_LATENCY_MS : 0;
-                var fecRecoveryRate = fecLost > 0 ? ((double)fecRecovered / fecLost) * MAX_ACCEPTABLE_LATENCY_MS : 0;
+                var fecLossRate = fecTotal > 0 ? ((double)fecLost / fecTotal) * 100.0 : 0;
+                var fecRecoveryRate = fecLost > 0 ? ((double)fecRecovered / fecLost) * 100.0 : 0;
 
                 var detailedStats = new DetailedStats
                 {
@@ -1699,7 +1694,7 @@ public sealed class RenderingPipeline : IDisposable
                     DecodeSuccess = _decoder.DecodeSuccess,
                     DecodeErrors = _decoder.DecodeErrors,
                     DecodeSuccessRate = _decoder.DecodeSuccessRate,
-                    ConnectionSpeed = connectionSpeed,
+                    ConnectionSpeed = avgBitrate,
                     TotalBytesReceived = _totalBytesReceived,
                     PacketsReceived = _totalPacketsReceived,
                     TotalFrames = _totalFramesReceived,
@@ -1823,55 +1818,55 @@ public sealed class RenderingPipeline : IDisposable
 
             // Parse timestamp header from data
             long captureUtcTicks = 0;
-            byte[] h264Frame;
-            int h264FrameLength = 0;  // Valid data length in h264Buffer
+            byte[] frame;
+            int frameLength = 0;  // Valid data length in frame buffer
             
             // Parse 16-byte timing prefix (not present in BUD mode)
             if (_videoProtocol != 2 && packet.Data.Length >= 16)
             {
-                var serverTime = BitConverter.ToInt64(packet.Data, 0);         // captureUtcTicks
-                var serverSendTime = BitConverter.ToInt64(packet.Data, 8);
-                captureUtcTicks = serverTime;
-                _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(serverTime, serverSendTime);
+                var serverCaptureTimeUs = BitConverter.ToInt64(packet.Data, 0);         // captureUtcTicks
+                var serverSendTimeUs = BitConverter.ToInt64(packet.Data, 8);
+                captureUtcTicks = serverCaptureTimeUs;
+                _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(serverCaptureTimeUs, serverSendTimeUs);
                 var clientRecvUs = TimeSync.ClientToServerTime(arrivalTime) * 1000;  // 클라이언트 수신 (마이크로초)
-                _currentNetworkLatencyMs = Math.Abs(TimeSync.CalculateLatencyMsFromUs(serverSendTime, clientRecvUs));
+                _currentNetworkLatencyMs = Math.Abs(TimeSync.CalculateLatencyMsFromUs(serverSendTimeUs, clientRecvUs));
                 
                 // Extract valid portion after timing header
                 int validDataLength = packet.Data.Length - 16;
                 
-                // Copy up to valid data length into H264Buffer
-                if (_h264Buffer != null && _h264Buffer.Length >= validDataLength)
+                // Copy up to valid data length into the frame buffer
+                if (_frameBuffer != null && _frameBuffer.Length >= validDataLength)
                 {
-                    Buffer.BlockCopy(packet.Data, 16, _h264Buffer, 0, validDataLength);
-                    h264Frame = _h264Buffer;
-                    h264FrameLength = validDataLength;
+                    Buffer.BlockCopy(packet.Data, 16, _frameBuffer, 0, validDataLength);
+                    frame = _frameBuffer;
+                    frameLength = validDataLength;
                 }
                 else
                 {
                     // Allocate an exact-size buffer for this frame
-                    h264Frame = new byte[validDataLength];
-                    Buffer.BlockCopy(packet.Data, 16, h264Frame, 0, validDataLength);
-                    h264FrameLength = validDataLength;
+                    frame = new byte[validDataLength];
+                    Buffer.BlockCopy(packet.Data, 16, frame, 0, validDataLength);
+                    frameLength = validDataLength;
                     
                     // Expand reusable buffer to reduce future allocations
-                    if (validDataLength > (_h264Buffer?.Length ?? 0))
+                    if (validDataLength > (_frameBuffer?.Length ?? 0))
                     {
-                        _h264Buffer = new byte[validDataLength];
+                        _frameBuffer = new byte[validDataLength];
                         Console.WriteLine($"[PIPELINE] 🔄 Expanded frame buffer to {validDataLength / 1024}KB");
                     }
                 }
             }
             else
             {
-                h264Frame = packet.Data;
-                h264FrameLength = packet.Data.Length;
+                frame = packet.Data;
+                frameLength = packet.Data.Length;
                 _currentServerLatencyMs = 0;
                 _currentNetworkLatencyMs = 0;
             }
 
             // Decode frame
             var decodeStartMs = TimeSync.GetHighPrecisionUnixMs();
-            var success = _decoder.DecodePacket(h264Frame, h264FrameLength, captureUtcTicks);
+            var success = _decoder.DecodePacket(frame, frameLength, captureUtcTicks);
             var decodeEndMs = TimeSync.GetHighPrecisionUnixMs();
             _currentDecodeLatencyMs = decodeEndMs - decodeStartMs;
 
