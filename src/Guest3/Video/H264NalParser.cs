@@ -90,29 +90,29 @@ namespace ZalmeTro.Video
             while (pos < bitstream.Length)
             {
                 // Find next start code
-                int nalPos = FindStartCode(bitstream, pos, out int nalPrefixPos);
-                if (nalPos == 0)
+                int startCodeLength = FindStartCode(bitstream, pos, out int startCodePos);
+                if (startCodeLength == 0)
                 {
                     break;
                 }
 
                 // Find next start code (or end of data)
-                int nextPos = FindStartCode(bitstream, nalPrefixPos + nalPos, out int nextPrefixPos);
-                int nalEnd = nextPos > 0 ? nextPrefixPos : bitstream.Length;
+                int nextStartCodeLength = FindStartCode(bitstream, startCodePos + startCodeLength, out int nextStartCodePos);
+                int nalEnd = nextStartCodeLength > 0 ? nextStartCodePos : bitstream.Length;
 
                 // Extract NAL unit data
-                int nalLength = nalEnd - nalPrefixPos;
-                if (nalLength <= nalPos)
+                int nalLength = nalEnd - startCodePos;
+                if (nalLength <= startCodeLength)
                 {
                     pos = nalEnd;
                     continue;
                 }
 
                 byte[] nalData = new byte[nalLength];
-                Buffer.BlockCopy(bitstream, nalPrefixPos, nalData, 0, nalLength);
+                Buffer.BlockCopy(bitstream, startCodePos, nalData, 0, nalLength);
 
                 // Parse NAL unit header
-                byte nalHeader = bitstream[nalPrefixPos + nalPos];
+                byte nalHeader = bitstream[startCodePos + startCodeLength];
 
                 // Bit 7 (0x80) must be 0, bits 5-6 are RefIdc, bits 0-4 are NAL type
                 pos = nalEnd;
@@ -123,7 +123,7 @@ namespace ZalmeTro.Video
                 // Skip invalid NAL units
                 if ((nalHeader & 0x80) != 0)
                 {
-                    Console.WriteLine($"[H264Parser] ⚠️ Invalid NAL at offset {nalPrefixPos}: forbidden bit set");
+                    Console.WriteLine($"[H264Parser] ⚠️ Invalid NAL at offset {startCodePos}: forbidden bit set");
                     continue;
                 }
 
@@ -131,7 +131,7 @@ namespace ZalmeTro.Video
                 {
                     Type = type,
                     Data = nalData,
-                    StartCodeLength = nalPos,
+                    StartCodeLength = startCodeLength,
                     RefIdc = refIdc
                 });
 

@@ -375,8 +375,7 @@ public class UdpVideoTransport : IVideoTransport
     
     public Task<bool> StartAsync(CancellationToken ct = default)
     {
-        bool result = _udpClient.Start();
-        return Task.FromResult(result);
+        return Task.FromResult(_udpClient.Start());
     }
     
     public void Stop()

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Buffers;
+using ZalmeTro.Video;
 
 namespace ZalmeTro.Guest.Network;
 
@@ -86,10 +87,10 @@ public class KcpFecTransport : IVideoTransport, IDisposable
             // Bind to the local port
             _udpClient = new UdpClient(_localPort);
 
-            // ✅ Enlarge UDP receive buffer to prevent packet drops under high bitrate
+            // Enlarge UDP receive buffer to prevent packet drops under high bitrate
             _udpClient.Client.ReceiveBufferSize = 4 * 1024 * 1024; // 4MB
 
-            // ✅ Validate server host
+            // Validate server host
             if (string.IsNullOrEmpty(_serverHost))
             {
                 _serverHost = "127.0.0.1"; // Fallback to localhost
@@ -112,7 +113,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
             };
             _receiveThread.Start();
 
-            // ✅ Send initial ping packet for NAT hole punching
+            // Send initial ping packet for NAT hole punching
             await SendPingAsync();
 
             // Start FecStats send timer (1/sec)
@@ -249,7 +250,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                     continue;
                 }
 
-                // ✅ Validate minimum packet size
+                // Validate minimum packet size
                 if (buffer.Length < PACKET_HEADER_SIZE)
                 {
                     if (receiveLoopIteration <= 5 || receiveLoopIteration % 600 == 0)
@@ -313,7 +314,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                         frameTotalPackets[frameNumber] = totalPackets;
                         frameReceiveStartTime[frameNumber] = DateTime.UtcNow;
                         frameIsKeyframe[frameNumber] = isKeyframe;
-                        frameTotalPacketsExpected[frameNumber] = (int)totalPackets;
+                        frameTotalPacketsExpected[frameNumber] = totalPackets;
                         frameReceivedDataCount[frameNumber] = 0; // Initialize data packet counter
                     }
                     // Don't reset frameReceivedDataCount on retransmit - keep count across retransmits
@@ -346,7 +347,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
                         }
                     }
 
-                    // ✅ ASSEMBLE when we have as many distinct data packets as the frame's total
+                    // ASSEMBLE when we have as many distinct data packets as the frame's total
                     if (framePackets[frameNumber].Count == totalPackets)
                     {
                         // Try to reassemble complete frame
@@ -492,7 +493,7 @@ public class KcpFecTransport : IVideoTransport, IDisposable
 
         // NAL type 5 = IDR (instantaneous decoder refresh) = keyframe
         // NAL type 7 = SPS, type 8 = PPS (also part of keyframe data)
-        return nalType == 5 || nalType == 7 || nalType == 8;
+        return nalType == (byte)NalUnitType.CodedSliceIDR || nalType == (byte)NalUnitType.SPS || nalType == (byte)NalUnitType.PPS;
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public sealed class TcpConnection : IDisposable
     private readonly ZalmeTroFrameAssembler _frameAssembler = new();
 
     // Reusable buffers to reduce GC pressure
-    private readonly byte[] _headerBuffer = new byte[12];  // Header is sent as-is (12 bytes, little-endian native)
+    private readonly byte[] _headerBuffer = new byte[ZalmeTroPacketHeader.Size];  // Header is sent as-is (12 bytes, little-endian native)
     private byte[] _payloadBuffer = new byte[65536]; // Grows dynamically if needed
 
     public event Action<PacketType, ReadOnlyMemory<byte>>? OnPacketReceived;
@@ -81,7 +81,7 @@ public sealed class TcpConnection : IDisposable
     {
         try
         {
-            // Phase 2A-1: SessionToken 전송 (2-part JSON format)
+            // SessionToken 전송 (2-part JSON format)
             string authPayload;
             if (!string.IsNullOrEmpty(sessionToken))
             {
@@ -126,7 +126,7 @@ public sealed class TcpConnection : IDisposable
             while (_running && _stream != null)
             {
                 // Read header: 12 bytes (SERIALIZED FORMAT) with reusable buffer
-                if (!ReadExact(_stream, _headerBuffer, 12))
+                if (!ReadExact(_stream, _headerBuffer, ZalmeTroPacketHeader.Size))
                     break;
 
                 if (!ZalmeTroPacketHeader.TryParse(_headerBuffer, out var header))

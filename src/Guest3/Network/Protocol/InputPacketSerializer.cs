@@ -17,7 +17,7 @@ namespace ZalmeTro.Network.Protocol
         public static unsafe MouseInputPacket DeserializeMouse(ReadOnlySpan<byte> data)
         {
             if (data.Length < 16)
-                throw new System.ArgumentException($"Data too small for MouseInputPacket (expected {16}, got {data.Length})");
+                throw new System.ArgumentException($"Data too small for MouseInputPacket (expected 16, got {data.Length})");
 
             // Direct struct cast - compiler generates optimized memory copy instruction
             fixed (byte* ptr = &data.GetPinnableReference())
@@ -33,7 +33,7 @@ namespace ZalmeTro.Network.Protocol
         public static unsafe KeyboardInputPacket DeserializeKeyboard(ReadOnlySpan<byte> data)
         {
             if (data.Length < 8)
-                throw new System.ArgumentException($"Data too small for KeyboardInputPacket (expected {8}, got {data.Length})");
+                throw new System.ArgumentException($"Data too small for KeyboardInputPacket (expected 8, got {data.Length})");
 
             // Direct struct cast - compiler generates optimized memory copy instruction
             fixed (byte* ptr = &data.GetPinnableReference())

@@ -129,12 +129,12 @@ namespace ZalmeTro.PcRoom.Network
         /// <summary>
         /// Check if it is a keyframe.
         /// </summary>
-        public bool IsKeyframe => (Flags & 0x01) != 0;
+        public bool IsKeyframe => (Flags & (byte)PacketFlags.IsKeyframe) != 0;
 
         /// <summary>
         /// It checks if it's the last packet.
         /// </summary>
-        public bool IsLastPacket => (Flags & 0x02) != 0;
+        public bool IsLastPacket => (Flags & (byte)PacketFlags.LastPacket) != 0;
 
         /// <summary>
         /// Type of UDP packet
