@@ -132,7 +132,7 @@ public static class SingleInstance
     }
 
     /// <summary>
-    /// Fallback activation using Win32 API (lean version)
+    /// Fallback activation using Win32 API
     /// </summary>
     private static void ActivateExistingInstanceFallback(string processName)
     {

@@ -268,7 +268,7 @@ public class LocalWebSocketServer : IDisposable
                         var dataStr = dataProp.GetRawText();
                         var result = await _apiHandler.HandleConnectAsync(dataStr);
 
-                        // 🆕 연결 성공 시 창 자동 표시
+                        // 연결 성공 시 창 자동 표시
                         if (_app != null)
                         {
                             try

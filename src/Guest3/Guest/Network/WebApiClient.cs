@@ -48,9 +48,7 @@ public class WebApiClient : IDisposable
             Console.WriteLine($"[WebApiClient] Login response: {(int)response.StatusCode}");
             
             // Try to deserialize even on failure (server returns JSON with error info)
-            var result = JsonSerializer.Deserialize<LoginResponse>(responseJson, _jsonOptions);
-            
-            return result!;
+            return JsonSerializer.Deserialize<LoginResponse>(responseJson, _jsonOptions)!;
         }
         catch (Exception ex)
         {
