@@ -25,12 +25,12 @@ namespace ZalmeTro.Utils
         public void WaitForNextFrame()
         {
             long currentTicks = HighResTimer.GetTicks();
-            long elapsedTicks = HighResTimer.GetElapsedMicroseconds(_lastFrameTicks, currentTicks);
+            long elapsedMicroseconds = HighResTimer.GetElapsedMicroseconds(_lastFrameTicks, currentTicks);
 
-            if (elapsedTicks < _targetFrameTimeMicroseconds)
+            if (elapsedMicroseconds < _targetFrameTimeMicroseconds)
             {
-                long remainingTicks = _targetFrameTimeMicroseconds - elapsedTicks;
-                HighResTimer.PreciseSleep(remainingTicks);
+                long remainingMicroseconds = _targetFrameTimeMicroseconds - elapsedMicroseconds;
+                HighResTimer.PreciseSleep(remainingMicroseconds);
             }
 
             _lastFrameTicks = HighResTimer.GetTicks();

@@ -6,7 +6,7 @@ namespace ZalmeTro.Guest.Decoding
 {
     /// <summary>
     /// Software Decoder (CPU-only)
-    /// Priority 4: CPU fallback when no hardware acceleration is available
+    /// CPU fallback when no hardware acceleration is available
     /// </summary>
     public sealed partial class SoftwareDecoder : IVideoDecoder
     {

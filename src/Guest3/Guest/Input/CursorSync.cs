@@ -134,7 +134,7 @@ public class CursorSync : IDisposable
                     // Limpiar cache si está lleno (evitar memory leaks)
                     if (_cursorCache.Count >= MAX_CURSOR_CACHE)
                     {
-                        var oldestKey = System.Linq.Enumerable.First(_cursorCache.Keys);
+                        var oldestKey = _cursorCache.Keys.First();
                         DestroyCursor(_cursorCache[oldestKey]);
                         _cursorCache.Remove(oldestKey);
                     }
@@ -232,8 +232,7 @@ public class CursorSync : IDisposable
                     iconInfo.yHotspot = hotspotY;
 
                     // Crear cursor con el hotspot correcto
-                    IntPtr cursorHandle = CreateIconIndirect(ref iconInfo);
-                    return cursorHandle;
+                    return CreateIconIndirect(ref iconInfo);
                 }
                 finally
                 {

@@ -109,7 +109,6 @@ public sealed class NV12ToBgraVideoProcessor : IDisposable
 
         try
         {
-            var nv12Desc = nv12Texture.Description;
             var bgraDesc = bgraTexture.Description;
 
             // Verify BGRA is render target
