@@ -1824,10 +1824,10 @@ public sealed class RenderingPipeline : IDisposable
             // Parse 16-byte timing prefix (not present in BUD mode)
             if (_videoProtocol != 2 && packet.Data.Length >= 16)
             {
-                var serverCaptureTimeUs = BitConverter.ToInt64(packet.Data, 0);         // captureUtcTicks
+                var serverCaptureTimeUsUtc = BitConverter.ToInt64(packet.Data, 0);         // captureUtcTicks
                 var serverSendTimeUs = BitConverter.ToInt64(packet.Data, 8);
-                captureUtcTicks = serverCaptureTimeUs;
-                _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(serverCaptureTimeUs, serverSendTimeUs);
+                captureUtcTicks = serverCaptureTimeUsUtc;
+                _currentServerLatencyMs = TimeSync.CalculateLatencyMsFromUs(serverCaptureTimeUsUtc, serverSendTimeUs);
                 var clientRecvUs = TimeSync.ClientToServerTime(arrivalTime) * 1000;  // 클라이언트 수신 (마이크로초)
                 _currentNetworkLatencyMs = Math.Abs(TimeSync.CalculateLatencyMsFromUs(serverSendTimeUs, clientRecvUs));
                 
